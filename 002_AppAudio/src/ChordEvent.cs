@@ -9,6 +9,7 @@ namespace App.Audio {
         public string Detail;
         public bool IsProvisional;
         public bool IsAlternative;
+        public bool IsEmpty;
         public double Strength;
     }
 }

@@ -307,7 +307,7 @@ namespace App.Audio
         {
             // Entries that are flagged, alternative, or unchanged are skipped. Unlike Update, this
             // ignores IsForced and sets no flags.
-            if (Enabled && chord != null && !chord.abs && !chord.IsAlternative && SettingsStore.TryParseNote(chord.Root, chord.Mode, out var root, out var mode) && (root != _lastRoot || mode != _lastMode))
+            if (Enabled && chord != null && !chord.IsEmpty && !chord.IsAlternative && SettingsStore.TryParseNote(chord.Root, chord.Mode, out var root, out var mode) && (root != _lastRoot || mode != _lastMode))
             {
                 Apply(chord, root, mode);
             }

@@ -131,9 +131,9 @@ namespace App.Audio {
             /// </summary>
             public bool IsFull() { lock (sync) return sampleRate > 0 && samplesTaken >= sampleRate * windowSeconds; }
             public TempoAnalyzer GetBuilder() { lock (sync) return analyzer; }
-            public double GetShortSeconds() { return shortAverage.AverageLevel(); }
+            public double GetShortSeconds() { return shortAverage.AverageLevel; }
             public SignalSnapshot GetShortSnapshot() { return shortAverage.Snapshot(); }
-            public double GetLongSeconds() { return longAverage.AverageLevel(); }
+            public double GetLongSeconds() { return longAverage.AverageLevel; }
             public SignalSnapshot GetLongSnapshot() { return longAverage.Snapshot(); }
             public void Push(float[] samples, int count, int rate) {
                 var hasSignal = false;
@@ -412,7 +412,7 @@ namespace App.Audio {
             modeLabel.Text = string.IsNullOrEmpty(root) ? Strings.GetString4() : mode == Strings.GetString24() ? Strings.GetString28() : mode == Strings.GetString25() ? Strings.GetString27() : Strings.GetString26();
             chordLabel.ForeColor = string.IsNullOrEmpty(root) ? MutedColor : TextColor;
             statusLabel.Text = capture == null ? Strings.GetString31() : station != null && !station.IsPlaying ? Strings.GetString30() : flag || shown != null ? detail : Strings.GetString29();
-            if (notifier.Enabled && notifier.StatusMessage() != null && (flag || shown != null)) statusLabel.Text += Strings.GetString32();
+            if (notifier.Enabled && notifier.StatusMessage != null && (flag || shown != null)) statusLabel.Text += Strings.GetString32();
             canvas.ShowStatus(chordLabel.Text, modeLabel.Text, statusLabel.Text, flag && pendingResult == null);
             UpdateStatusText();
         }
@@ -647,7 +647,7 @@ namespace App.Audio {
             // TopMost starts from IsDisabled, and the menu item stores its state through
             // SetAutostart. Unexpected exceptions are rethrown; expected ones are shown to the
             // user.
-            TopMost = autostart.IsDisabled();
+            TopMost = autostart.IsDisabled;
             var topMostMenuItem = new ToolStripMenuItem(Strings.GetString43()) {
                 CheckOnClick = true,
                 Checked = TopMost

@@ -1,0 +1,5 @@
+namespace App.Audio {
+    internal sealed class Sprite {
+        public string Label;
+    }
+}

@@ -1,0 +1,45 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using App.Audio;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class ProgramTests
+{
+    internal static TunerForm CreateForm(IAsyncSource volume = null, ConfigStore store = null)
+    {
+        var settings = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        return new TunerForm((note, mode) => { }, volume, store, new AutostartManager(settings, null, typeof(ProgramTests).Assembly.Location));
+    }
+
+    internal static void Send(Form form, int message)
+    {
+        var m = Message.Create(form.Handle, message, IntPtr.Zero, IntPtr.Zero);
+        typeof(TunerForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { m });
+    }
+
+    internal static void Pump(int milliseconds = 100)
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(milliseconds);
+        do Application.DoEvents(); while (DateTime.UtcNow < end);
+    }
+
+    [Fact]
+    public void ShowMessageShowsTheHiddenFormAndExitMessageClosesIt()
+    {
+        Assert.NotEqual(0, Program.MainForm);
+        Assert.NotEqual(Program.MainForm, Program.WindowMessageId);
+        var form = CreateForm();
+        form.Show();
+        Pump();
+        form.Hide();
+        Send(form, Program.WindowMessageId);
+        Assert.True(form.Visible);
+        Send(form, Program.MainForm);
+        Pump();
+        Assert.True(form.IsDisposed);
+    }
+}

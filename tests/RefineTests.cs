@@ -10,7 +10,7 @@ public class RefineTests
     private static readonly float[] Chord = TrackLibraryTests.Chords(24000, 4, new[] { 130.81, 261.63, 329.63, 392.00 });
 
     [Fact]
-    public async Task RecognizeAsyncFindsTheKeyOfHeldChord()
+    public async Task RecognizeAsyncFindsTheKeyOfAHeldChord()
     {
         using (var recognizer = new Recognizer(null))
         {

@@ -1,7 +1,7 @@
 namespace App.Audio;
 
 /// <summary>
-/// One chord segment of a track, in frames: its chord's root (name), quality (note) and confidence
+/// One chord segment of a track, in seconds: its chord's root (name), quality (note) and confidence
 /// (weight).
 /// </summary>
 public sealed class CuePoint

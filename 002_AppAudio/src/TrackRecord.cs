@@ -5,7 +5,7 @@ namespace App.Audio;
 /// <summary>
 /// One analysed audio file as the TrackLibrary keeps it. The field names are the ones the callers
 /// use; AudioKeyAnalyzer.AnalyzeFile tells what each holds: album and comment the key's root and
-/// quality, tempoScore the length in frames, beatOffset the key's share of the weighted time,
+/// quality, tempoScore the length in seconds, beatOffset the key's share of the weighted time,
 /// beatInterval the median tempo, firstSeenTicks and lastPlayedTicks the file's length and last
 /// write time.
 /// </summary>

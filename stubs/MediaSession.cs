@@ -17,12 +17,10 @@ namespace Automation {
         /// The current session, or null when there is none.
         /// </summary>
         public static Task<MediaSession> GetCurrentAsync() {
-            return Task.Run(() => {
-                var path = Environment.GetEnvironmentVariable("STUB_NOW_PLAYING");
-                if (string.IsNullOrEmpty(path) || !File.Exists(path)) return null;
-                var lines = File.ReadAllLines(path);
-                return new MediaSession { Artist = lines[0], Title = lines[1], SourceAppUserModelId = lines[2], IsPlaying = lines[3].Trim() == "playing" };
-            });
+            var path = Environment.GetEnvironmentVariable("STUB_NOW_PLAYING");
+            if (string.IsNullOrEmpty(path) || !File.Exists(path)) return Task.FromResult<MediaSession>(null);
+            var lines = File.ReadAllLines(path);
+            return Task.FromResult(new MediaSession { Artist = lines[0], Title = lines[1], SourceAppUserModelId = lines[2], IsPlaying = lines[3].Trim() == "playing" });
         }
     }
 }

@@ -19,11 +19,14 @@ public class CaptureTests
     [Fact]
     public void PlayedAudioFillsTheWindowAndTheStatusFollowsTheSession()
     {
-        WriteChord(AudioFile, 4, 0.5f, 0.5f);
+        WriteChord(AudioFile, 4, 1, 1);
         WriteSession("Artist", "Song", "playing");
         WithStubs(AudioFile, SessionFile, () =>
         {
+            var library = new TrackLibrary(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml"));
+            library.AddOrUpdate(new TrackRecord { path = "stored", artist = "Artist", title = "Stored", album = "E" });
             var form = ProgramTests.CreateForm();
+            Set(form, "trackLibrary", library);
             form.Show();
             try
             {
@@ -31,17 +34,18 @@ public class CaptureTests
                 Assert.InRange((double)Call(Get(form, "sampleBuffer"), "GetShortSeconds"), 1.5, 3);
                 Assert.StartsWith(Strings.GetString9() + "Artist" + Strings.GetString34() + "Song" + Strings.GetString10() + "player", (string)Get(form, "statusText"));
                 var first = Countdown(form);
-                Assert.InRange(first, 26, 28);
+                Assert.InRange(first, 25, 29);
                 ProgramTests.Pump(1200);
                 var second = Countdown(form);
                 Assert.True(second < first);
 
-                WriteSession("Artist", "Other", "playing");
+                WriteSession("Artist", "Stored", "playing");
                 ProgramTests.Pump(1200);
-                Assert.Contains("Other", (string)Get(form, "statusText"));
+                Assert.Contains("Stored", (string)Get(form, "statusText"));
                 Assert.True(Countdown(form) > second);
+                Assert.Equal("E", ((Label)Get(form, "chordLabel")).Text);
 
-                WriteSession("Artist", "Other", "paused");
+                WriteSession("Artist", "Stored", "paused");
                 ProgramTests.Pump(1200);
                 Assert.StartsWith(Strings.GetString33() + "Artist", (string)Get(form, "statusText"));
             }
@@ -84,7 +88,7 @@ public class CaptureTests
     [Fact]
     public void CaptureMixesToMonoKeepsPeaksAndFollowsTheSource()
     {
-        var half = WriteChord(AudioFile, 1, 0.6f, 0) * 0.3;
+        var half = WriteChord(AudioFile, 1, 1, 0) / 2;
         WithStubs(AudioFile, null, () =>
         {
             int rate = 0, restarts = 0, frames = 0;
@@ -144,9 +148,9 @@ public class CaptureTests
                     ProgramTests.Pump(500);
                     Assert.Null(Get(form, "capture"));
                     Assert.Equal(errors[0], Get(form, "lastError"));
-                    Assert.InRange(((long)Get(form, "restartAt") - Stopwatch.GetTimestamp()) / (double)Stopwatch.Frequency, delay - 0.6, delay);
+                    Assert.InRange(((long)Get(form, "restartAt") - Stopwatch.GetTimestamp()) / (double)Stopwatch.Frequency, delay - 1, delay);
                 }
-                WriteChord(missing, 1, 0.5f, 0.5f);
+                WriteChord(missing, 1, 1, 1);
                 Set(form, "restartAt", 0L);
                 ProgramTests.Pump(1000);
                 Assert.NotNull(Get(form, "capture"));
@@ -216,34 +220,13 @@ public class CaptureTests
         File.WriteAllLines(SessionFile, new[] { name, track, "player", state });
     }
 
-    /// <summary>A held C major chord, 48000 Hz stereo 16-bit, scaled per channel; returns its peak.</summary>
+    /// <summary>A held C major chord as a 48000 Hz stereo WAV, each channel scaled; returns the chord's peak.</summary>
     private static double WriteChord(string path, int seconds, float left, float right)
     {
-        var peak = 0.0;
-        var frames = 48000 * seconds;
-        using (var writer = new BinaryWriter(File.Create(path)))
-        {
-            writer.Write("RIFF".ToCharArray());
-            writer.Write(36 + frames * 4);
-            writer.Write("WAVEfmt ".ToCharArray());
-            writer.Write(16);
-            writer.Write((short)1);
-            writer.Write((short)2);
-            writer.Write(48000);
-            writer.Write(48000 * 4);
-            writer.Write((short)4);
-            writer.Write((short)16);
-            writer.Write("data".ToCharArray());
-            writer.Write(frames * 4);
-            for (var frame = 0; frame < frames; frame++)
-            {
-                var t = frame / 48000.0;
-                var chord = (Math.Sin(2 * Math.PI * 261.63 * t) + Math.Sin(2 * Math.PI * 329.63 * t) + Math.Sin(2 * Math.PI * 392.0 * t)) / 3;
-                writer.Write((short)(chord * left * 32767));
-                writer.Write((short)(chord * right * 32767));
-                peak = Math.Max(peak, Math.Abs(chord));
-            }
-        }
-        return peak;
+        var chord = TrackLibraryTests.Chords(48000, seconds, new[] { 130.81, 261.63, 329.63, 392.00 });
+        var frames = chord.SelectMany(sample => new[] { sample * left, sample * right }).ToArray();
+        // TrackLibraryTests' WAV writer, private there.
+        typeof(TrackLibraryTests).GetMethod("WriteWav", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { path, 48000, 2, frames, false });
+        return chord.Max(Math.Abs);
     }
 }

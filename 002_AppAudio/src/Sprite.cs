@@ -1,5 +1,8 @@
+using System.Drawing;
+
 namespace App.Audio {
     internal sealed class Sprite {
         public string Label;
+        public Image Art;
     }
 }

@@ -225,8 +225,7 @@ public class CaptureTests
     {
         var chord = TrackLibraryTests.Chords(48000, seconds, new[] { 130.81, 261.63, 329.63, 392.00 });
         var frames = chord.SelectMany(sample => new[] { sample * left, sample * right }).ToArray();
-        // TrackLibraryTests' WAV writer, private there.
-        typeof(TrackLibraryTests).GetMethod("WriteWav", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { path, 48000, 2, frames, false });
+        TrackLibraryTests.WriteWav(path, 48000, 2, frames);
         return chord.Max(Math.Abs);
     }
 }

@@ -23,7 +23,7 @@ public class TrackLibraryTests
     }
 
     /// <summary>Writes interleaved samples as a 16-bit PCM or 32-bit float WAV.</summary>
-    private static void WriteWav(string path, int rate, int channels, float[] samples, bool asFloat = false)
+    internal static void WriteWav(string path, int rate, int channels, float[] samples, bool asFloat = false)
     {
         var bytesPerSample = asFloat ? 4 : 2;
         using (var writer = new BinaryWriter(File.Create(path)))

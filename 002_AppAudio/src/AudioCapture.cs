@@ -61,14 +61,9 @@ namespace App.Audio {
             var mono = new float[0];
             try {
                 LoopbackCapture.Run(FindProcessId(target), (samples, frames, channels, rate) => {
-                    if (mono.Length < frames) mono = new float[frames];
+                    mono = MediaLoader.MixToMono(samples, frames, channels, mono);
                     var peak = 0f;
-                    for (var frame = 0; frame < frames; frame++) {
-                        var sum = 0f;
-                        for (var channel = 0; channel < channels; channel++) sum += samples[frame * channels + channel];
-                        mono[frame] = sum / channels;
-                        peak = Math.Max(peak, Math.Abs(mono[frame]));
-                    }
+                    for (var frame = 0; frame < frames; frame++) peak = Math.Max(peak, Math.Abs(mono[frame]));
                     lock (sync) {
                         // About the last 5 s of the 10 ms blocks the capture delivers.
                         peaks.Enqueue(peak);

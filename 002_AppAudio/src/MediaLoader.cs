@@ -22,23 +22,26 @@ internal static class MediaLoader
         {
             channels = count;
             onFormat(sampleRate);
-        }, (samples, frames) =>
+        }, (samples, frames) => onSamples(mono = MixToMono(samples, frames, channels, mono), frames), token);
+    }
+
+    /// <summary>Averages interleaved frames into mono, into the given buffer or a larger one that it returns.</summary>
+    internal static float[] MixToMono(float[] samples, int frames, int channels, float[] mono)
+    {
+        if (mono.Length < frames)
         {
-            if (mono.Length < frames)
+            mono = new float[frames];
+        }
+        for (var frame = 0; frame < frames; frame++)
+        {
+            var sum = 0f;
+            for (var channel = 0; channel < channels; channel++)
             {
-                mono = new float[frames];
+                sum += samples[frame * channels + channel];
             }
-            for (var frame = 0; frame < frames; frame++)
-            {
-                var sum = 0f;
-                for (var channel = 0; channel < channels; channel++)
-                {
-                    sum += samples[frame * channels + channel];
-                }
-                mono[frame] = sum / channels;
-            }
-            onSamples(mono, frames);
-        }, token);
+            mono[frame] = sum / channels;
+        }
+        return mono;
     }
 
     /// <summary>Decodes interleaved frames: onFormat(sampleRate, channels), onSamples(samples, frames).</summary>

@@ -49,8 +49,10 @@ public class OverlayTests
         Func<TunerForm> start = () => new TunerForm((n, m) => { }, null, null, new AutostartManager(settings, null, typeof(OverlayTests).Assembly.Location));
         var form = start();
         Assert.True(form.TopMost);
+        Assert.False(new AutostartManager(settings, null, typeof(OverlayTests).Assembly.Location).IsDisabled);
         Item(form, Strings.GetString43()).PerformClick();
         Assert.False(form.TopMost);
+        Assert.True(new AutostartManager(settings, null, typeof(OverlayTests).Assembly.Location).IsDisabled);
         form.Dispose();
         var restarted = start();
         Assert.False(restarted.TopMost);

@@ -84,7 +84,7 @@ namespace App.Audio
                     {
                         if (reduceCenter)
                         {
-                            SuppressCenter(samples, frames);
+                            SuppressCenter(samples, frames, firstPassChannels);
                         }
                         // firstPassChannels is set in onFormat, which must run before the first
                         // onSamples call, or the sample count here would be zero.
@@ -170,14 +170,14 @@ namespace App.Audio
             }
         }
 
-        // <summary>Reduces the centre content of interleaved stereo frames in place.</summary>
-        private static void SuppressCenter(float[] samples, int frames)
+        // <summary>Reduces the centre content of the first two channels of interleaved frames in place.</summary>
+        private static void SuppressCenter(float[] samples, int frames, int channels)
         {
-            for (var i = 0; i < frames * 2; i += 2)
+            for (var i = 0; i < frames * channels; i += channels)
             {
                 // A mid gain of 0.075 instead of 0.5 keeps 15% of the centre, while the side
                 // difference stays at full level. Mono input is rejected in onFormat, so every
-                // frame here has two samples.
+                // frame here has at least two samples; further channels are left as they are.
                 var mid = (samples[i] + samples[i + 1]) * 0.075f;
                 var side = (samples[i] - samples[i + 1]) * 0.5f;
                 samples[i] = mid + side;

@@ -115,9 +115,9 @@ internal static class AudioKeyAnalyzer
         {
             num--;
         }
-        // Adding 24 keeps the sum non-negative for shifts down to -24 plus a flat; for example 0
+        // Adding 12 to the remainder keeps the index non-negative for any shift; for example 0
         // with -1 gives 11.
-        int num2 = (num + semitones + 24) % 12;
+        int num2 = ((num + semitones) % 12 + 12) % 12;
         string[] noteNames = new string[]
         {
             AppNames.Strings.aM(),

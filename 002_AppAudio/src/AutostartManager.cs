@@ -35,13 +35,13 @@ internal sealed class AutostartManager
         executablePath = Path.GetFullPath(applicationPath);
     }
 
-    /// <summary>True when the marker file does not exist.</summary>
+    /// <summary>True when the marker file exists.</summary>
     internal bool IsDisabled
     {
         get
         {
             // Autostart counts as on by default; only a written marker turns it off.
-            return !File.Exists(markerPath);
+            return File.Exists(markerPath);
         }
     }
 

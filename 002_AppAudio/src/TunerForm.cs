@@ -644,10 +644,10 @@ namespace App.Audio {
             contextMenu.Items.Add(spriteMenu);
             contextMenu.Items.Add(Strings.GetString42(), null, OnResetClicked);
             contextMenu.Items.Add(new ToolStripSeparator());
-            // TopMost starts from IsDisabled, and the menu item stores its state through
+            // TopMost starts on unless IsDisabled, and the menu item stores its state through
             // SetAutostart. Unexpected exceptions are rethrown; expected ones are shown to the
             // user.
-            TopMost = autostart.IsDisabled;
+            TopMost = !autostart.IsDisabled;
             var topMostMenuItem = new ToolStripMenuItem(Strings.GetString43()) {
                 CheckOnClick = true,
                 Checked = TopMost

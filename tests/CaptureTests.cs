@@ -177,7 +177,7 @@ public class CaptureTests
         typeof(TunerForm).GetMethod("OnStationLookedUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { station });
     }
 
-    private static object Get(object target, string field)
+    internal static object Get(object target, string field)
     {
         return target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
     }

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using App.Audio;
 using AppNames;
@@ -46,13 +45,14 @@ public class OverlayTests
     public void AlwaysOnTopIsKeptAcrossARestart()
     {
         var settings = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        Func<TunerForm> start = () => new TunerForm((n, m) => { }, null, null, new AutostartManager(settings, null, typeof(OverlayTests).Assembly.Location));
+        var autostart = new AutostartManager(settings, null, typeof(OverlayTests).Assembly.Location);
+        Func<TunerForm> start = () => new TunerForm((n, m) => { }, null, null, autostart);
         var form = start();
         Assert.True(form.TopMost);
-        Assert.False(new AutostartManager(settings, null, typeof(OverlayTests).Assembly.Location).IsDisabled);
+        Assert.False(autostart.IsDisabled);
         Item(form, Strings.GetString43()).PerformClick();
         Assert.False(form.TopMost);
-        Assert.True(new AutostartManager(settings, null, typeof(OverlayTests).Assembly.Location).IsDisabled);
+        Assert.True(autostart.IsDisabled);
         form.Dispose();
         var restarted = start();
         Assert.False(restarted.TopMost);
@@ -68,7 +68,7 @@ public class OverlayTests
         ProgramTests.Pump();
         Item(form, Strings.GetString44()).PerformClick();
         Assert.False(form.Visible);
-        var tray = (ContextMenuStrip)typeof(TunerForm).GetField("trayMenu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        var tray = (ContextMenuStrip)CaptureTests.Get(form, "trayMenu");
         // Mono has no startup folder, so the startup item is disabled with the reason.
         tray.Show();
         var startup = tray.Items[2];
@@ -112,8 +112,6 @@ public class OverlayTests
 
     static int HitTest(Form form, Point screen)
     {
-        var args = new object[] { Message.Create(form.Handle, 0x84, IntPtr.Zero, new IntPtr((screen.Y << 16) | (screen.X & 0xFFFF))) };
-        typeof(TunerForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
-        return ((Message)args[0]).Result.ToInt32();
+        return ProgramTests.Send(form, 0x84, new IntPtr((screen.Y << 16) | (screen.X & 0xFFFF))).Result.ToInt32();
     }
 }

@@ -15,10 +15,12 @@ public class ProgramTests
         return new TunerForm((note, mode) => { }, volume, store, new AutostartManager(settings, null, typeof(ProgramTests).Assembly.Location));
     }
 
-    internal static void Send(Form form, int message)
+    /// <summary>Passes the message to the form's WndProc and returns it as WndProc left it.</summary>
+    internal static Message Send(Form form, int message, IntPtr lParam = default)
     {
-        var m = Message.Create(form.Handle, message, IntPtr.Zero, IntPtr.Zero);
-        typeof(TunerForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { m });
+        var args = new object[] { Message.Create(form.Handle, message, IntPtr.Zero, lParam) };
+        typeof(TunerForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
+        return (Message)args[0];
     }
 
     internal static void Pump(int milliseconds = 100)

@@ -194,7 +194,7 @@ public class CaptureTests
 
     private static void Exit(Form form)
     {
-        ProgramTests.Send(form, Program.MainForm);
+        ProgramTests.Send(form, Program.ExitMessageId);
         ProgramTests.Pump();
     }
 

@@ -32,15 +32,15 @@ public class ProgramTests
     [Fact]
     public void ShowMessageShowsTheHiddenFormAndExitMessageClosesIt()
     {
-        Assert.NotEqual(0, Program.MainForm);
-        Assert.NotEqual(Program.MainForm, Program.WindowMessageId);
+        Assert.NotEqual(0, Program.ExitMessageId);
+        Assert.NotEqual(Program.ExitMessageId, Program.ShowMessageId);
         var form = CreateForm();
         form.Show();
         Pump();
         form.Hide();
-        Send(form, Program.WindowMessageId);
+        Send(form, Program.ShowMessageId);
         Assert.True(form.Visible);
-        Send(form, Program.MainForm);
+        Send(form, Program.ExitMessageId);
         Pump();
         Assert.True(form.IsDisposed);
     }

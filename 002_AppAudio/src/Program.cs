@@ -8,11 +8,11 @@ namespace App.Audio {
         /// <summary>
         /// The exit request: SetupHelper registers the same string, so both sides get the same id.
         /// </summary>
-        internal static readonly int MainForm = (int)RegisterWindowMessage("Guadian.ExitForUpdate.v1");
+        internal static readonly int ExitMessageId = (int)RegisterWindowMessage("Guadian.ExitForUpdate.v1");
         /// <summary>
         /// Posted by a second start, so that the running instance shows itself from the tray.
         /// </summary>
-        internal static readonly int WindowMessageId = (int)RegisterWindowMessage("Guadian.ShowRunning.v1");
+        internal static readonly int ShowMessageId = (int)RegisterWindowMessage("Guadian.ShowRunning.v1");
         private static readonly IntPtr Broadcast = new IntPtr(0xFFFF); // HWND_BROADCAST.
         [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern uint RegisterWindowMessage(string text);
         [DllImport("user32.dll")] private static extern bool PostMessage(IntPtr window, uint message, IntPtr wp, IntPtr lp);
@@ -24,7 +24,7 @@ namespace App.Audio {
                     using (process) {
                         if (process.Id == current.Id || process.SessionId != current.SessionId) continue;
                     }
-                    PostMessage(Broadcast, (uint)WindowMessageId, IntPtr.Zero, IntPtr.Zero);
+                    PostMessage(Broadcast, (uint)ShowMessageId, IntPtr.Zero, IntPtr.Zero);
                     return;
                 }
             }

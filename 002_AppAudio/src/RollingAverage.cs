@@ -2,12 +2,12 @@ using System;
 
 namespace App.Audio {
     /// <summary>
-    /// Copy of the downsampled history; WindowSize is the output rate in samples per second.
+    /// Copy of the downsampled history; SampleRate is the output rate in samples per second and Seconds the time written.
     /// </summary>
     internal sealed class SignalSnapshot {
         public float[] Samples;
-        public int WindowSize;
-        public double Mean;
+        public int SampleRate;
+        public double Seconds;
     }
 
     /// <summary>
@@ -20,7 +20,7 @@ namespace App.Audio {
         private double accumulator;
         private long totalWritten;
 
-        public double AverageLevel {
+        public double Seconds {
             get {
                 lock (syncRoot) {
                     // Seconds of output written since the last reset; 0 before the first Feed.
@@ -74,7 +74,7 @@ namespace App.Audio {
                 int start = (writeIndex + buffer.Length - count) % buffer.Length, firstPart = Math.Min(count, buffer.Length - start);
                 Array.Copy(buffer, start, copy, 0, firstPart);
                 Array.Copy(buffer, 0, copy, firstPart, count - firstPart);
-                return new SignalSnapshot { Samples = copy, WindowSize = outputRate, Mean = (double) totalWritten / outputRate };
+                return new SignalSnapshot { Samples = copy, SampleRate = outputRate, Seconds = (double) totalWritten / outputRate };
             }
         }
 

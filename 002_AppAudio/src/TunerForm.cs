@@ -91,7 +91,7 @@ namespace App.Audio {
         private double lastRefineMark = -100;
         private CancellationTokenSource refineCts;
         private static long Timestamp() { return Stopwatch.GetTimestamp(); }
-        private static double ToSeconds(long w) { return w / (double)Stopwatch.Frequency; }
+        private static double ToSeconds(long ticks) { return ticks / (double)Stopwatch.Frequency; }
         public TunerForm() : this(new SettingsStore().Save, new VolumeAdapter(), new ConfigStore()) { }
         internal TunerForm(Action<string, string> log, IAsyncSource source = null, ConfigStore store = null) : this(log, source, store, new AutostartManager()) { }
         internal TunerForm(Action<string, string> log, IAsyncSource source, ConfigStore store, AutostartManager autostartManager) {
@@ -108,7 +108,7 @@ namespace App.Audio {
         }
         private sealed class PendingResult {
             public StationInfo Station;
-            public ChordEvent note;
+            public ChordEvent Chord;
             public int WindowSize;
         }
         /// <summary>
@@ -130,10 +130,10 @@ namespace App.Audio {
             /// IsFull stays false until a first block has set the rate.
             /// </summary>
             public bool IsFull() { lock (sync) return sampleRate > 0 && samplesTaken >= sampleRate * windowSeconds; }
-            public TempoAnalyzer GetBuilder() { lock (sync) return analyzer; }
-            public double GetShortSeconds() { return shortAverage.AverageLevel; }
+            public TempoAnalyzer GetAnalyzer() { lock (sync) return analyzer; }
+            public double GetShortSeconds() { return shortAverage.Seconds; }
             public SignalSnapshot GetShortSnapshot() { return shortAverage.Snapshot(); }
-            public double GetLongSeconds() { return longAverage.AverageLevel; }
+            public double GetLongSeconds() { return longAverage.Seconds; }
             public SignalSnapshot GetLongSnapshot() { return longAverage.Snapshot(); }
             public void Push(float[] samples, int count, int rate) {
                 var hasSignal = false;
@@ -206,9 +206,9 @@ namespace App.Audio {
             try { capture.Start(); } catch (Exception e) { OnCaptureError(e.Message); }
             UpdateDisplay();
         }
-        private void OnCaptureError(string w) {
+        private void OnCaptureError(string message) {
             StopCapture();
-            lastError = w;
+            lastError = message;
             // Backoff is 2 s after the first failure, 5 s after the second, and 10 s from then on.
             // The count is capped at 3, and ProcessTick clears it once signal is heard again.
             failureCount = Math.Min(failureCount + 1, 3);
@@ -219,11 +219,11 @@ namespace App.Audio {
         private void StopCapture() {
             // The fields are nulled before ResetAnalysis, so the capture being disposed is not
             // reset and the buffer being dropped is not re-windowed.
-            var value = capture;
+            var stopped = capture;
             capture = null;
             sampleBuffer = null;
             ResetAnalysis();
-            value?.Dispose();
+            stopped?.Dispose();
         }
         private void ResetAnalysis() {
             retried = false;
@@ -242,8 +242,8 @@ namespace App.Audio {
             lookingUp = true;
             try {
                 try {
-                    var value = await StationLookup.FetchCurrent();
-                    if (!closing) OnStationLookedUp(value);
+                    var info = await StationLookup.FetchCurrent();
+                    if (!closing) OnStationLookedUp(info);
                 } catch (Exception) {
                     if (!closing) OnStationLookedUp(null);
                 }
@@ -253,52 +253,52 @@ namespace App.Audio {
         /// A station that is reported but not playing becomes idleStation, and station is cleared.
         /// A playing one becomes station.
         /// </summary>
-        private void OnStationLookedUp(StationInfo w) {
-            idleStation = w != null && !w.IsPlaying ? w : null;
-            ApplyStation(idleStation == null ? w : null);
+        private void OnStationLookedUp(StationInfo info) {
+            idleStation = info != null && !info.IsPlaying ? info : null;
+            ApplyStation(idleStation == null ? info : null);
         }
-        private void ApplyStation(StationInfo w) {
+        private void ApplyStation(StationInfo info) {
             // With a station known and no idle one, a null lookup is ignored twice. The third null
             // in a row clears the station. Any applied result resets the count.
-            if (w == null && station != null && idleStation == null) {
+            if (info == null && station != null && idleStation == null) {
                 if (++missedLookups < 3) return;
             }
             missedLookups = 0;
-            var value = station;
+            var previous = station;
             // When a playing station drops out of the lookup but a window result exists and audio
             // is still heard, the analysis is kept instead of reset.
-            var flag = w == null && idleStation == null && value != null && value.IsPlaying && pendingResult != null && IsListening();
-            var value2 = w ?? idleStation;
+            var keepAnalysis = info == null && idleStation == null && previous != null && previous.IsPlaying && pendingResult != null && IsListening();
+            var current = info ?? idleStation;
             // A saved result is dropped when a different station appears. For the same station it
             // takes the newer info, but only if that info names a track.
-            if (stationResult != null && value2 != null && !SameStation(stationResult.Station, value2)) {
+            if (stationResult != null && current != null && !SameStation(stationResult.Station, current)) {
                 stationResult = null;
-            } else if (stationResult != null && value2 != null && !string.IsNullOrWhiteSpace(value2.Track)) {
-                stationResult.Station = value2;
+            } else if (stationResult != null && current != null && !string.IsNullOrWhiteSpace(current.Track)) {
+                stationResult.Station = current;
             }
             // If a lookup brings the same name and source but no track, the previous track is
             // carried over. Without it, the key would change and the analysis would reset.
-            if (value != null && w != null && string.IsNullOrWhiteSpace(w.Track) && string.Equals(value.Name, w.Name, StringComparison.OrdinalIgnoreCase) && string.Equals(value.Source, w.Source, StringComparison.OrdinalIgnoreCase)) {
-                w.Track = value.Track;
+            if (previous != null && info != null && string.IsNullOrWhiteSpace(info.Track) && string.Equals(previous.Name, info.Name, StringComparison.OrdinalIgnoreCase) && string.Equals(previous.Source, info.Source, StringComparison.OrdinalIgnoreCase)) {
+                info.Track = previous.Track;
             }
-            var flag2 = !string.Equals(StationKey(value), StationKey(w), StringComparison.OrdinalIgnoreCase);
-            var flag3 = value != null && w != null && value.IsPlaying != w.IsPlaying;
-            station = w;
-            capture?.SetSource(w?.Source);
-            if (flag2) trackRecord = w == null || string.IsNullOrWhiteSpace(w.Track) ? null : trackLibrary.FindTrack(w.Name, w.Track);
-            if (flag2 || flag3) { if (!flag) ResetAnalysis(); }
+            var stationChanged = !string.Equals(StationKey(previous), StationKey(info), StringComparison.OrdinalIgnoreCase);
+            var playingChanged = previous != null && info != null && previous.IsPlaying != info.IsPlaying;
+            station = info;
+            capture?.SetSource(info?.Source);
+            if (stationChanged) trackRecord = info == null || string.IsNullOrWhiteSpace(info.Track) ? null : trackLibrary.FindTrack(info.Name, info.Track);
+            if (stationChanged || playingChanged) { if (!keepAnalysis) ResetAnalysis(); }
             UpdateDisplay();
         }
-        private static string StationKey(StationInfo w) => w == null ? null : (w.Name ?? Strings.GetString9()).Trim() + Strings.GetString10() + (w.Track ?? Strings.GetString9()).Trim() + Strings.GetString10() + (w.Source ?? Strings.GetString9()).Trim();
+        private static string StationKey(StationInfo info) => info == null ? null : (info.Name ?? Strings.GetString9()).Trim() + Strings.GetString10() + (info.Track ?? Strings.GetString9()).Trim() + Strings.GetString10() + (info.Source ?? Strings.GetString9()).Trim();
         /// <summary>
         /// A null on either side never matches. Name is compared trimmed and case-insensitive,
         /// source case-insensitive, and an empty track on either side counts as a match.
         /// </summary>
-        private static bool SameStation(StationInfo w, StationInfo x) {
-            if (w == null || x == null) return false;
-            if (!string.Equals((w.Name ?? Strings.GetString9()).Trim(), (x.Name ?? Strings.GetString9()).Trim(), StringComparison.OrdinalIgnoreCase)) return false;
-            if (!string.Equals(w.Source, x.Source, StringComparison.OrdinalIgnoreCase)) return false;
-            return string.IsNullOrWhiteSpace(w.Track) || string.IsNullOrWhiteSpace(x.Track) || string.Equals(w.Track.Trim(), x.Track.Trim(), StringComparison.OrdinalIgnoreCase);
+        private static bool SameStation(StationInfo first, StationInfo second) {
+            if (first == null || second == null) return false;
+            if (!string.Equals((first.Name ?? Strings.GetString9()).Trim(), (second.Name ?? Strings.GetString9()).Trim(), StringComparison.OrdinalIgnoreCase)) return false;
+            if (!string.Equals(first.Source, second.Source, StringComparison.OrdinalIgnoreCase)) return false;
+            return string.IsNullOrWhiteSpace(first.Track) || string.IsNullOrWhiteSpace(second.Track) || string.Equals(first.Track.Trim(), second.Track.Trim(), StringComparison.OrdinalIgnoreCase);
         }
         private void ClearResults() {
             notifier.Reset();
@@ -319,7 +319,7 @@ namespace App.Audio {
         private async void Analyze() {
             var buffer = sampleBuffer;
             if (buffer == null || analyzing || !IsListening()) return;
-            var analyzer = buffer.GetBuilder();
+            var analyzer = buffer.GetAnalyzer();
             if (analyzer == null) return;
             analyzing = true;
             try {
@@ -334,7 +334,7 @@ namespace App.Audio {
                     var match = await Task.Run(() => analyzer.Analyze());
                     // A match is dropped if the buffer or analyzer changed, a window result
                     // started, or listening stopped during the await.
-                    if (closing || !ReferenceEquals(sampleBuffer, buffer) || !ReferenceEquals(analyzer, buffer.GetBuilder()) || pendingResult != null || pendingAnalyzer != null || !IsListening()) return;
+                    if (closing || !ReferenceEquals(sampleBuffer, buffer) || !ReferenceEquals(analyzer, buffer.GetAnalyzer()) || pendingResult != null || pendingAnalyzer != null || !IsListening()) return;
                     analysisMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
                     lastMatch = match;
                     chordTracker.ObserveChord(match, seconds);
@@ -344,7 +344,7 @@ namespace App.Audio {
                     await RefineAsync(buffer, analyzer);
                 } catch (Exception) {
                     // A failure resets the analysis only if the state it ran on is still current.
-                    if (!closing && ReferenceEquals(sampleBuffer, buffer) && ReferenceEquals(analyzer, buffer.GetBuilder()) && pendingResult == null && pendingAnalyzer == null) ResetAnalysis();
+                    if (!closing && ReferenceEquals(sampleBuffer, buffer) && ReferenceEquals(analyzer, buffer.GetAnalyzer()) && pendingResult == null && pendingAnalyzer == null) ResetAnalysis();
                 }
             } finally { analyzing = false; }
         }
@@ -353,7 +353,7 @@ namespace App.Audio {
             if (capture == null && Timestamp() >= restartAt) StartCapture();
             if (sampleBuffer != null) {
                 // After 3 s without signal, leftover analysis is cleared.
-                if (!sampleBuffer.HasRecentSignal() && (sampleBuffer.GetBuilder() != null || lastMatch != null)) ResetAnalysis();
+                if (!sampleBuffer.HasRecentSignal() && (sampleBuffer.GetAnalyzer() != null || lastMatch != null)) ResetAnalysis();
                 else if (sampleBuffer.HasRecentSignal()) {
                     failureCount = 0;
                     lastError = null;
@@ -366,20 +366,20 @@ namespace App.Audio {
             UpdateDisplay();
         }
         private void UpdateDisplay() {
-            var value = sampleBuffer?.GetBuilder();
+            var analyzer = sampleBuffer?.GetAnalyzer();
             // Push can replace the analyzer on the capture thread after a gap or a rate change. It
             // is noticed here by reference, and the chord state is reset for the new window.
-            if (!ReferenceEquals(value, lastAnalyzer)) {
-                lastAnalyzer = value;
+            if (!ReferenceEquals(analyzer, lastAnalyzer)) {
+                lastAnalyzer = analyzer;
                 lastMatch = null;
                 ResetChordState();
             }
-            var flag = IsListening();
+            var listening = IsListening();
             ChordEvent shown = null;
-            if (flag) {
+            if (listening) {
                 // This is the only place FinishWindow starts. The pending checks make it run once
                 // per full window.
-                if (pendingResult == null && pendingAnalyzer == null && sampleBuffer.IsFull()) FinishWindow(sampleBuffer, value);
+                if (pendingResult == null && pendingAnalyzer == null && sampleBuffer.IsFull()) FinishWindow(sampleBuffer, analyzer);
                 if (currentChord == null && pendingResult == null && pendingAnalyzer == null) {
                     var stable = chordTracker.SelectStableChord(sampleBuffer.GetShortSeconds());
                     if (stable != null) {
@@ -390,18 +390,18 @@ namespace App.Audio {
                 }
                 // Precedence of what is shown: the finished window result, then the stable chord,
                 // then the tracker's running guess.
-                shown = pendingResult != null ? pendingResult.note : currentChord ?? chordTracker.Advance(sampleBuffer.GetShortSeconds());
-            } else if (pendingResult != null && station != null && station.IsPlaying) shown = pendingResult.note;
+                shown = pendingResult != null ? pendingResult.Chord : currentChord ?? chordTracker.Advance(sampleBuffer.GetShortSeconds());
+            } else if (pendingResult != null && station != null && station.IsPlaying) shown = pendingResult.Chord;
             var root = shown?.Root;
             var mode = shown?.Mode;
             var detail = shown == null ? Strings.GetString11() : shown.Title;
             // When nothing is detected, the values stored for the known track are shown instead.
-            if (flag && pendingResult == null && string.IsNullOrEmpty(root) && trackRecord != null) {
+            if (listening && pendingResult == null && string.IsNullOrEmpty(root) && trackRecord != null) {
                 root = trackRecord.album;
                 mode = trackRecord.comment;
                 detail = Strings.GetString12();
             }
-            if (flag && pendingResult == null) {
+            if (listening && pendingResult == null) {
                 var state = currentChord != null ? Strings.GetString15() : string.IsNullOrEmpty(root) ? Strings.GetString14() : Strings.GetString13();
                 if (retried && string.IsNullOrEmpty(root)) state = Strings.GetString16();
                 // Countdown to the end of the window, rounded up and never below zero. Example:
@@ -411,9 +411,9 @@ namespace App.Audio {
             chordLabel.Text = string.IsNullOrEmpty(root) ? Strings.GetString3() : root.Replace(Strings.GetString20(), Strings.GetString21()).Replace(Strings.GetString22(), Strings.GetString23());
             modeLabel.Text = string.IsNullOrEmpty(root) ? Strings.GetString4() : mode == Strings.GetString24() ? Strings.GetString28() : mode == Strings.GetString25() ? Strings.GetString27() : Strings.GetString26();
             chordLabel.ForeColor = string.IsNullOrEmpty(root) ? MutedColor : TextColor;
-            statusLabel.Text = capture == null ? Strings.GetString31() : station != null && !station.IsPlaying ? Strings.GetString30() : flag || shown != null ? detail : Strings.GetString29();
-            if (notifier.Enabled && notifier.StatusMessage != null && (flag || shown != null)) statusLabel.Text += Strings.GetString32();
-            canvas.ShowStatus(chordLabel.Text, modeLabel.Text, statusLabel.Text, flag && pendingResult == null);
+            statusLabel.Text = capture == null ? Strings.GetString31() : station != null && !station.IsPlaying ? Strings.GetString30() : listening || shown != null ? detail : Strings.GetString29();
+            if (notifier.Enabled && notifier.StatusMessage != null && (listening || shown != null)) statusLabel.Text += Strings.GetString32();
+            canvas.ShowStatus(chordLabel.Text, modeLabel.Text, statusLabel.Text, listening && pendingResult == null);
             UpdateStatusText();
         }
         /// <summary>
@@ -431,7 +431,7 @@ namespace App.Audio {
             chordTracker.ResetState();
             pendingAnalyzer = null;
             pendingResult = stationResult != null && station != null && station.IsPlaying && SameStation(stationResult.Station, station) ? stationResult : null;
-            if (pendingResult != null) currentChord = pendingResult.note;
+            if (pendingResult != null) currentChord = pendingResult.Chord;
             RestartRefine();
             lastRecognitionMark = -100;
         }
@@ -440,31 +440,31 @@ namespace App.Audio {
         /// source. ObjectDisposedException is ignored because that finally may already have
         /// disposed this one.
         /// </summary>
-        private static void CancelAndClear(ref CancellationTokenSource w) {
-            var value = w;
-            w = null;
-            if (value != null) {
-                try { value.Cancel(); } catch (ObjectDisposedException) { }
+        private static void CancelAndClear(ref CancellationTokenSource source) {
+            var current = source;
+            source = null;
+            if (current != null) {
+                try { current.Cancel(); } catch (ObjectDisposedException) { }
             }
         }
-        private void MaybeRecognize(SampleBuffer w, TempoAnalyzer x) {
-            var seconds = w.GetShortSeconds();
+        private void MaybeRecognize(SampleBuffer buffer, TempoAnalyzer analyzer) {
+            var seconds = buffer.GetShortSeconds();
             // Only one recognition runs at a time, starting after 4 s of signal. Until 8 s it
             // repeats every 2 s, then every 4 s. Example: runs at 4, 6 and 8, then 12.
             if (!recognizer.IsAvailable() || recognitionCts != null || seconds < 4 || seconds - lastRecognitionMark < (seconds <= 8 ? 2 : 4)) return;
-            var snapshot = w.GetShortSnapshot();
+            var snapshot = buffer.GetShortSnapshot();
             if (snapshot == null) return;
-            // The mark is the snapshot's mean, not the seconds read above.
-            lastRecognitionMark = snapshot.Mean;
-            Recognize(w, x, snapshot);
+            // The mark is the snapshot's own Seconds, not the value read above.
+            lastRecognitionMark = snapshot.Seconds;
+            Recognize(buffer, analyzer, snapshot);
         }
         private async void Recognize(SampleBuffer buffer, TempoAnalyzer analyzer, SignalSnapshot snapshot) {
             var cts = new CancellationTokenSource();
             recognitionCts = cts;
             try {
-                var range = await recognizer.RecognizeAsync(snapshot.Samples, snapshot.WindowSize, cts.Token);
-                if (range != null && !closing && !cts.IsCancellationRequested && ReferenceEquals(sampleBuffer, buffer) && ReferenceEquals(analyzer, buffer.GetBuilder()) && pendingResult == null && pendingAnalyzer == null && IsListening()) {
-                    chordTracker.ObserveFallback(range.StartChord, range.EndChord, snapshot.Mean);
+                var range = await recognizer.RecognizeAsync(snapshot.Samples, snapshot.SampleRate, cts.Token);
+                if (range != null && !closing && !cts.IsCancellationRequested && ReferenceEquals(sampleBuffer, buffer) && ReferenceEquals(analyzer, buffer.GetAnalyzer()) && pendingResult == null && pendingAnalyzer == null && IsListening()) {
+                    chordTracker.ObserveFallback(range.StartChord, range.EndChord, snapshot.Seconds);
                     UpdateDisplay();
                 }
             } catch (Exception) { }
@@ -491,7 +491,7 @@ namespace App.Audio {
             double seconds = buffer.GetWindowSize();
             var task = Task.Run(() => analyzer.Analyze());
             using (var ctSource = new CancellationTokenSource()) {
-                var task2 = recognizer.IsAvailable() && snapshot != null ? recognizer.RecognizeAsync(snapshot.Samples, snapshot.WindowSize, ctSource.Token) : Task.FromResult<ChordRange>(null);
+                var task2 = recognizer.IsAvailable() && snapshot != null ? recognizer.RecognizeAsync(snapshot.Samples, snapshot.SampleRate, ctSource.Token) : Task.FromResult<ChordRange>(null);
                 var all = Task.WhenAll(task, task2);
                 // Analysis and recognition together get 350 ms. On timeout the recognizer is
                 // cancelled, and each part is used only if it had already finished. Because of
@@ -515,42 +515,42 @@ namespace App.Audio {
                     // The result is dropped if the buffer, the analyzer or the pending analyzer
                     // changed while waiting. In that case a reset has already happened and a new
                     // window is under way.
-                    if (closing || !ReferenceEquals(sampleBuffer, buffer) || !ReferenceEquals(pendingAnalyzer, analyzer) || !ReferenceEquals(buffer.GetBuilder(), analyzer)) return;
+                    if (closing || !ReferenceEquals(sampleBuffer, buffer) || !ReferenceEquals(pendingAnalyzer, analyzer) || !ReferenceEquals(buffer.GetAnalyzer(), analyzer)) return;
                     if (hasMatch) chordTracker.ObserveChord(match, seconds);
                     if (range != null) chordTracker.ObserveFallback(range.StartChord, range.EndChord, seconds);
-                    var value = chordTracker.GetBestChord(seconds);
-                    var flag = currentChord != null;
-                    var value2 = currentChord ?? chordTracker.SelectStableChord(seconds);
-                    result.note = value2 != null ? new ChordEvent {
-                        Root = value2.Root,
-                        Mode = value2.Mode,
+                    var best = chordTracker.GetBestChord(seconds);
+                    var hadChord = currentChord != null;
+                    var stable = currentChord ?? chordTracker.SelectStableChord(seconds);
+                    result.Chord = stable != null ? new ChordEvent {
+                        Root = stable.Root,
+                        Mode = stable.Mode,
                         Title = Strings.GetString364(),
-                        Detail = value.Root == value2.Root && value.Mode == value2.Mode ? value.Detail : value2.Detail,
-                        Strength = value2.Strength
+                        Detail = best.Root == stable.Root && best.Mode == stable.Mode ? best.Detail : stable.Detail,
+                        Strength = stable.Strength
                     } : new ChordEvent {
                         IsEmpty = true,
                         Title = Strings.GetString361()
                     };
-                    currentChord = value2;
+                    currentChord = stable;
                     // ResetAnalysis clears retried, so retried must be set after the call. If it
                     // were set before, the first empty window would retry forever. Only the first
                     // empty window is discarded and rerun; the second one is kept and given its
                     // own title.
-                    if (string.IsNullOrEmpty(result.note.Root) && !retried) {
+                    if (string.IsNullOrEmpty(result.Chord.Root) && !retried) {
                         ResetAnalysis();
                         retried = true;
                         UpdateDisplay();
                         return;
                     }
-                    if (string.IsNullOrEmpty(result.note.Root)) result.note.Title = Strings.GetString403();
+                    if (string.IsNullOrEmpty(result.Chord.Root)) result.Chord.Title = Strings.GetString403();
                     pendingResult = result;
                     // Only a result for a playing station is saved, so ResetChordState can restore
                     // it.
                     if (result.Station != null && result.Station.IsPlaying) stationResult = result;
                     pendingAnalyzer = null;
                     // If a chord was already set, its refine state is kept.
-                    if (!flag) RestartRefine();
-                    notifier.Update(result.note, true);
+                    if (!hadChord) RestartRefine();
+                    notifier.Update(result.Chord, true);
                     UpdateDisplay();
                 });
             }
@@ -558,36 +558,36 @@ namespace App.Audio {
         /// <summary>
         /// Observes faults of abandoned tasks so they do not go unobserved.
         /// </summary>
-        private static async void ObserveQuietly(Task w) {
-            try { await w; } catch (Exception) { }
+        private static async void ObserveQuietly(Task task) {
+            try { await task; } catch (Exception) { }
         }
         private void UpdateStatusText() {
-            var value = station ?? idleStation;
-            var w = value != null
-                ? (station == null ? Strings.GetString33() : Strings.GetString9()) + value.Name + (string.IsNullOrEmpty(value.Track) ? Strings.GetString9() : Strings.GetString34() + value.Track) + Strings.GetString10() + value.Source
+            var info = station ?? idleStation;
+            var text = info != null
+                ? (station == null ? Strings.GetString33() : Strings.GetString9()) + info.Name + (string.IsNullOrEmpty(info.Track) ? Strings.GetString9() : Strings.GetString34() + info.Track) + Strings.GetString10() + info.Source
                 : StationLookup.LastStatus() ?? Strings.GetString35();
-            if (!string.IsNullOrEmpty(lastError)) w += Strings.GetString10() + lastError;
-            w += Strings.GetString10() + DiagnosticsText();
-            if (w == statusText) return;
-            statusText = w;
+            if (!string.IsNullOrEmpty(lastError)) text += Strings.GetString10() + lastError;
+            text += Strings.GetString10() + DiagnosticsText();
+            if (text == statusText) return;
+            statusText = text;
         }
         /// <summary>
         /// BeginInvoke throws InvalidOperationException when the handle does not exist. That case
         /// is ignored.
         /// </summary>
-        private void PostToUi(Action w) {
+        private void PostToUi(Action action) {
             if (closing) return;
-            try { BeginInvoke(w); } catch (InvalidOperationException) { }
+            try { BeginInvoke(action); } catch (InvalidOperationException) { }
         }
         /// <summary>
         /// A user close hides to the tray unless an exit was requested. closing is set before
         /// teardown so posted callbacks and async continuations stop.
         /// </summary>
-        protected override void OnFormClosing(FormClosingEventArgs w) {
-            base.OnFormClosing(w);
-            if (w.Cancel) return;
-            if (w.CloseReason == CloseReason.UserClosing && !exitRequested) {
-                w.Cancel = true;
+        protected override void OnFormClosing(FormClosingEventArgs e) {
+            base.OnFormClosing(e);
+            if (e.Cancel) return;
+            if (e.CloseReason == CloseReason.UserClosing && !exitRequested) {
+                e.Cancel = true;
                 HideToTray();
                 return;
             }
@@ -631,15 +631,15 @@ namespace App.Audio {
             sprite = SpriteCatalog.ReadSavedSprite(SpriteCatalog.DataFilePath());
             canvas.SetSprite(sprite);
             var spriteMenu = new ToolStripMenuItem(Strings.GetString41());
-            foreach (var it in SpriteCatalog.Sprites) {
-                var mt = new ToolStripMenuItem(it.Label) { Checked = it == sprite };
-                mt.Click += (w4, x) => {
-                    sprite = it;
-                    canvas.SetSprite(it);
-                    foreach (ToolStripMenuItem item in spriteMenu.DropDownItems) item.Checked = item == mt;
-                    SpriteCatalog.SaveSelectedSprite(it, SpriteCatalog.DataFilePath());
+            foreach (var choice in SpriteCatalog.Sprites) {
+                var menuItem = new ToolStripMenuItem(choice.Label) { Checked = choice == sprite };
+                menuItem.Click += (_, __) => {
+                    sprite = choice;
+                    canvas.SetSprite(choice);
+                    foreach (ToolStripMenuItem item in spriteMenu.DropDownItems) item.Checked = item == menuItem;
+                    SpriteCatalog.SaveSelectedSprite(choice, SpriteCatalog.DataFilePath());
                 };
-                spriteMenu.DropDownItems.Add(mt);
+                spriteMenu.DropDownItems.Add(menuItem);
             }
             contextMenu.Items.Add(spriteMenu);
             contextMenu.Items.Add(Strings.GetString42(), null, OnResetClicked);
@@ -656,9 +656,9 @@ namespace App.Audio {
                 TopMost = topMostMenuItem.Checked;
                 try {
                     autostart.SetAutostart(TopMost);
-                } catch (Exception exceptione) {
-                    if (!AutostartManager.IsExpectedException(exceptione)) throw;
-                    MessageBox.Show(Strings.GetString404() + exceptione.Message, Strings.GetString36());
+                } catch (Exception exception) {
+                    if (!AutostartManager.IsExpectedException(exception)) throw;
+                    MessageBox.Show(Strings.GetString404() + exception.Message, Strings.GetString36());
                 }
             };
             contextMenu.Items.Add(topMostMenuItem);
@@ -680,24 +680,24 @@ namespace App.Audio {
                 return createParams;
             }
         }
-        private static Label CreateLabel(string w, float x, Color y, bool z) => new Label {
-            Text = w,
+        private static Label CreateLabel(string text, float size, Color color, bool bold) => new Label {
+            Text = text,
             Dock = DockStyle.Fill,
             Margin = Padding.Empty,
             AutoEllipsis = true,
             TextAlign = ContentAlignment.MiddleLeft,
-            ForeColor = y,
-            Font = new Font(Strings.GetString37(), x, z ? FontStyle.Bold : FontStyle.Regular)
+            ForeColor = color,
+            Font = new Font(Strings.GetString37(), size, bold ? FontStyle.Bold : FontStyle.Regular)
         };
         private string DiagnosticsText() {
-            var info = pendingResult != null ? pendingResult.note : sampleBuffer == null ? null : chordTracker.Advance(sampleBuffer.GetShortSeconds());
-            double w = pendingResult != null ? pendingResult.WindowSize : sampleBuffer?.GetShortSeconds() ?? 0;
-            return (info == null ? Strings.GetString46() : info.Detail) + Strings.GetString47() + w.ToString(Strings.GetString48()) + Strings.GetString49() + analysisMilliseconds.ToString(Strings.GetString50()) + Strings.GetString51() + recognizer.Status();
+            var info = pendingResult != null ? pendingResult.Chord : sampleBuffer == null ? null : chordTracker.Advance(sampleBuffer.GetShortSeconds());
+            double seconds = pendingResult != null ? pendingResult.WindowSize : sampleBuffer?.GetShortSeconds() ?? 0;
+            return (info == null ? Strings.GetString46() : info.Detail) + Strings.GetString47() + seconds.ToString(Strings.GetString48()) + Strings.GetString49() + analysisMilliseconds.ToString(Strings.GetString50()) + Strings.GetString51() + recognizer.Status();
         }
-        private static Icon LoadIcon(Size w) {
+        private static Icon LoadIcon(Size size) {
             // The icon is cloned so the copy outlives the stream and the temporary icon.
             using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(Strings.GetString52()) ?? throw new InvalidOperationException(Strings.GetString53()))
-            using (var icon = new Icon(stream, w)) return (Icon)icon.Clone();
+            using (var icon = new Icon(stream, size)) return (Icon)icon.Clone();
         }
         private void ApplyIcon() {
             windowIcon = LoadIcon(SystemInformation.IconSize);
@@ -714,7 +714,7 @@ namespace App.Audio {
             trayMenu.Items.Add(startupMenuItem);
             // The startup item is re-read on each opening, since the shortcut can change outside
             // the app.
-            trayMenu.Opening += (w, x) => RefreshStartupItem(startupMenuItem);
+            trayMenu.Opening += (_, __) => RefreshStartupItem(startupMenuItem);
             startupMenuItem.Click += (_, e) => {
                 try {
                     autostart.SetShortcut(!startupMenuItem.Checked);
@@ -738,16 +738,16 @@ namespace App.Audio {
         /// <summary>
         /// An expected failure disables the item and shows the message as its tooltip.
         /// </summary>
-        private void RefreshStartupItem(ToolStripMenuItem w) {
+        private void RefreshStartupItem(ToolStripMenuItem item) {
             try {
-                w.Checked = autostart.HasShortcut();
-                w.Enabled = true;
-                w.ToolTipText = Strings.GetString9();
-            } catch (Exception x) {
-                if (!AutostartManager.IsExpectedException(x)) throw;
-                w.Checked = false;
-                w.Enabled = false;
-                w.ToolTipText = x.Message;
+                item.Checked = autostart.HasShortcut();
+                item.Enabled = true;
+                item.ToolTipText = Strings.GetString9();
+            } catch (Exception exception) {
+                if (!AutostartManager.IsExpectedException(exception)) throw;
+                item.Checked = false;
+                item.Enabled = false;
+                item.ToolTipText = exception.Message;
             }
         }
         private void ShowFromTray() {
@@ -767,20 +767,20 @@ namespace App.Audio {
             exitRequested = true;
             Close();
         }
-        protected override void WndProc(ref Message w) {
+        protected override void WndProc(ref Message m) {
             // A zero id is never matched, so message 0 cannot trigger this. Returning 1 before the
             // exit is queued lets the sender get its reply first.
-            if (w.Msg == Program.MainForm && Program.MainForm != 0) {
-                w.Result = new IntPtr(1);
+            if (m.Msg == Program.ExitMessageId && Program.ExitMessageId != 0) {
+                m.Result = new IntPtr(1);
                 BeginInvoke(new Action(ExitApplication));
                 return;
             }
-            if (w.Msg == Program.WindowMessageId && Program.WindowMessageId != 0) {
+            if (m.Msg == Program.ShowMessageId && Program.ShowMessageId != 0) {
                 ShowFromTray();
                 return;
             }
-            if (overlay != null && overlay.HandleNcHitTest(ref w)) return;
-            base.WndProc(ref w);
+            if (overlay != null && overlay.HandleNcHitTest(ref m)) return;
+            base.WndProc(ref m);
         }
         private void DisposeTray() {
             if (notifyIcon != null) {
@@ -801,20 +801,20 @@ namespace App.Audio {
         /// The window icon is disposed after base.Dispose, because the form still holds it until
         /// then.
         /// </summary>
-        protected override void Dispose(bool w) {
-            if (w && overlay != null) {
+        protected override void Dispose(bool disposing) {
+            if (disposing && overlay != null) {
                 overlay.Dispose();
                 overlay = null;
             }
-            if (w) DisposeTray();
-            base.Dispose(w);
-            if (w && windowIcon != null) {
+            if (disposing) DisposeTray();
+            base.Dispose(disposing);
+            if (disposing && windowIcon != null) {
                 windowIcon.Dispose();
                 windowIcon = null;
             }
         }
-        private void OnVolumeChanged(double w) {
-            pendingVolume = w;
+        private void OnVolumeChanged(double volume) {
+            pendingVolume = volume;
             PushVolume();
         }
         /// <summary>
@@ -833,10 +833,10 @@ namespace App.Audio {
             try {
                 try {
                     while (!closing && pendingVolume != null) {
-                        var w = pendingVolume.Value;
+                        var volume = pendingVolume.Value;
                         pendingVolume = null;
-                        var w2 = await volumeSource.Fetch(w);
-                        if (!closing && pendingVolume == null) ApplyVolume(w2);
+                        var state = await volumeSource.Fetch(volume);
+                        if (!closing && pendingVolume == null) ApplyVolume(state);
                     }
                 } catch (Exception) {
                     if (!closing) canvas.ShowVolume(new VolumeState { ErrorMessage = Strings.GetString407() });
@@ -852,8 +852,8 @@ namespace App.Audio {
             volumeBusy = true;
             try {
                 try {
-                    var w = await volumeSource.Fetch();
-                    if (!closing && !canvas.IsInteracting() && pendingVolume == null) ApplyVolume(w);
+                    var state = await volumeSource.Fetch();
+                    if (!closing && !canvas.IsInteracting() && pendingVolume == null) ApplyVolume(state);
                 } catch (Exception) {
                     if (!closing) canvas.ShowVolume(new VolumeState { ErrorMessage = Strings.GetString407() });
                 }
@@ -862,10 +862,10 @@ namespace App.Audio {
                 if (!closing && pendingVolume != null) PushVolume();
             }
         }
-        private void ApplyVolume(VolumeState w) {
+        private void ApplyVolume(VolumeState state) {
             // Only successful states are saved.
-            if (configStore != null && w.IsSuccess()) configStore.Save(w);
-            canvas.ShowVolume(w);
+            if (configStore != null && state.IsSuccess()) configStore.Save(state);
+            canvas.ShowVolume(state);
         }
         /// <summary>
         /// Bumping the version makes any refine in flight discard its result. Resetting the mark
@@ -875,14 +875,14 @@ namespace App.Audio {
             refineVersion++;
             CancelAndClear(ref refineCts);
             lastRefineMark = -100;
-            noteDetector.Reset(currentChord ?? pendingResult?.note, sampleBuffer?.GetLongSeconds() ?? 0);
+            noteDetector.Reset(currentChord ?? pendingResult?.Chord, sampleBuffer?.GetLongSeconds() ?? 0);
         }
         private async Task RefineAsync(SampleBuffer buffer, TempoAnalyzer analyzer) {
             // Refining needs at least 16 s on the long average and runs at most once every 2 s.
             if (!refineEnabled || currentChord == null && pendingResult == null || buffer.GetLongSeconds() < 16 || buffer.GetLongSeconds() - lastRefineMark < 2) return;
             var snapshot = buffer.GetLongSnapshot();
-            if (snapshot == null || snapshot.Samples.Length < snapshot.WindowSize * 16) return;
-            lastRefineMark = snapshot.Mean;
+            if (snapshot == null || snapshot.Samples.Length < snapshot.SampleRate * 16) return;
+            lastRefineMark = snapshot.Seconds;
             var version = refineVersion;
             var resultBefore = pendingResult;
             var chordBefore = currentChord;
@@ -893,8 +893,8 @@ namespace App.Audio {
             try {
                 var longSamples = TakeTail(snapshot, 16);
                 var shortSamples = TakeTail(snapshot, 8);
-                var spectra = Task.Run(() => new[] { AnalyzeSamples(shortSamples, snapshot.WindowSize), AnalyzeSamples(longSamples, snapshot.WindowSize) });
-                var recognition = useRecognizer ? recognizer.RecognizeAsync(longSamples, snapshot.WindowSize, ctSource.Token) : Task.FromResult<ChordRange>(null);
+                var spectra = Task.Run(() => new[] { AnalyzeSamples(shortSamples, snapshot.SampleRate), AnalyzeSamples(longSamples, snapshot.SampleRate) });
+                var recognition = useRecognizer ? recognizer.RecognizeAsync(longSamples, snapshot.SampleRate, ctSource.Token) : Task.FromResult<ChordRange>(null);
                 var all = Task.WhenAll(spectra, recognition);
                 // The two spectra and the recognition get 1500 ms. On timeout the recognizer is
                 // cancelled and nothing is applied.
@@ -905,13 +905,13 @@ namespace App.Audio {
                 }
                 await all;
                 // The result is discarded if any state it was based on changed, or if the snapshot
-                // mean lags the long average by more than 4 s.
-                if (closing || ctSource.IsCancellationRequested || !refineEnabled || version != refineVersion || !ReferenceEquals(sampleBuffer, buffer) || !ReferenceEquals(buffer.GetBuilder(), analyzer) || !ReferenceEquals(pendingResult, resultBefore) || !ReferenceEquals(currentChord, chordBefore) || !IsListening() || buffer.GetLongSeconds() - snapshot.Mean > 4) return;
+                // Seconds lag the long average by more than 4 s.
+                if (closing || ctSource.IsCancellationRequested || !refineEnabled || version != refineVersion || !ReferenceEquals(sampleBuffer, buffer) || !ReferenceEquals(buffer.GetAnalyzer(), analyzer) || !ReferenceEquals(pendingResult, resultBefore) || !ReferenceEquals(currentChord, chordBefore) || !IsListening() || buffer.GetLongSeconds() - snapshot.Seconds > 4) return;
                 analysisMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                var newValue = noteDetector.Refine(spectra.Result[0], spectra.Result[1], recognition.Result, useRecognizer, snapshot.Mean, capture?.GetPeaks());
+                var newValue = noteDetector.Refine(spectra.Result[0], spectra.Result[1], recognition.Result, useRecognizer, snapshot.Seconds, capture?.GetPeaks());
                 if (newValue == null) return;
                 currentChord = newValue;
-                if (pendingResult != null) pendingResult.note = newValue;
+                if (pendingResult != null) pendingResult.Chord = newValue;
                 notifier.UpdateIfChanged(newValue);
                 UpdateDisplay();
             } catch (Exception) {
@@ -921,43 +921,43 @@ namespace App.Audio {
             }
         }
         /// <summary>
-        /// Returns the last x windows, or the whole array if it is shorter. Example: 1000 samples,
-        /// WindowSize 100 and x = 8 give the last 800.
+        /// Returns the last given seconds, or the whole array if it is shorter. Example: 1000 samples,
+        /// SampleRate 100 and 8 seconds give the last 800.
         /// </summary>
-        private static float[] TakeTail(SignalSnapshot w, int x) {
-            var num = Math.Min(w.Samples.Length, w.WindowSize * x);
-            var array = new float[num];
-            Array.Copy(w.Samples, w.Samples.Length - num, array, 0, num);
-            return array;
+        private static float[] TakeTail(SignalSnapshot snapshot, int seconds) {
+            var count = Math.Min(snapshot.Samples.Length, snapshot.SampleRate * seconds);
+            var tail = new float[count];
+            Array.Copy(snapshot.Samples, snapshot.Samples.Length - count, tail, 0, count);
+            return tail;
         }
         /// <summary>
         /// A new analyzer is built on each call, so this work shares no state with the buffer's
         /// live analyzer.
         /// </summary>
-        private static ChordMatch AnalyzeSamples(float[] w, int x) {
-            var converter = new TempoAnalyzer(x);
-            converter.Append(w, w.Length);
-            return converter.Analyze();
+        private static ChordMatch AnalyzeSamples(float[] samples, int sampleRate) {
+            var analyzer = new TempoAnalyzer(sampleRate);
+            analyzer.Append(samples, samples.Length);
+            return analyzer.Analyze();
         }
-        private void OnTimerTick(object w, EventArgs x) => ProcessTick();
+        private void OnTimerTick(object sender, EventArgs e) => ProcessTick();
         /// <summary>
         /// The tray icon comes first so hiding works at once. The timer starts before capture so
         /// the backoff retries run.
         /// </summary>
-        private void HandleShown(object w, EventArgs x) {
+        private void HandleShown(object sender, EventArgs e) {
             EnsureTrayIcon();
             timer.Start();
             StartCapture();
             LookupStation();
             PullVolume();
         }
-        private void OnResetClicked(object w, EventArgs x) => ClearResults();
-        private void OnHideClicked(object w, EventArgs x) => HideToTray();
-        private void OnExitClicked(object w, EventArgs x) => ExitApplication();
-        private void OnShowClicked(object w, EventArgs x) => ShowFromTray();
-        private void OnTrayResetClicked(object w, EventArgs x) => ClearResults();
-        private static void OnHomepageClicked(object w, EventArgs x) => OpenHomepage();
-        private void OnTrayExitClicked(object w, EventArgs x) => ExitApplication();
-        private void OnNotifyIconClick(object w, MouseEventArgs x) { if (x.Button == MouseButtons.Left) ShowFromTray(); }
+        private void OnResetClicked(object sender, EventArgs e) => ClearResults();
+        private void OnHideClicked(object sender, EventArgs e) => HideToTray();
+        private void OnExitClicked(object sender, EventArgs e) => ExitApplication();
+        private void OnShowClicked(object sender, EventArgs e) => ShowFromTray();
+        private void OnTrayResetClicked(object sender, EventArgs e) => ClearResults();
+        private static void OnHomepageClicked(object sender, EventArgs e) => OpenHomepage();
+        private void OnTrayExitClicked(object sender, EventArgs e) => ExitApplication();
+        private void OnNotifyIconClick(object sender, MouseEventArgs e) { if (e.Button == MouseButtons.Left) ShowFromTray(); }
     }
 }

@@ -12,10 +12,10 @@ internal static class AudioKeyAnalyzer
     public static bool IsSupportedAudioFile(string path)
     {
         // Comparison is on the lower-cased extension, so case in file names does not matter.
-        string text = Path.GetExtension(path).ToLowerInvariant();
-        if (!(text == AppNames.Strings.ai()) && !(text == AppNames.Strings.aJ()) && !(text == AppNames.Strings.aj()) && !(text == AppNames.Strings.aK()) && !(text == AppNames.Strings.ak()))
+        string extension = Path.GetExtension(path).ToLowerInvariant();
+        if (!(extension == AppNames.Strings.ai()) && !(extension == AppNames.Strings.aJ()) && !(extension == AppNames.Strings.aj()) && !(extension == AppNames.Strings.aK()) && !(extension == AppNames.Strings.ak()))
         {
-            return text == AppNames.Strings.aL();
+            return extension == AppNames.Strings.aL();
         }
         return true;
     }
@@ -25,16 +25,16 @@ internal static class AudioKeyAnalyzer
         AnalysisState state = new AnalysisState();
         state.CancelToken = cancellationToken;
 
-        FileInfo fo = new FileInfo(path);
-        TrackRecord cached = library.GetByPath(fo.FullName);
+        FileInfo file = new FileInfo(path);
+        TrackRecord cached = library.GetByPath(file.FullName);
         // Cache hit needs both the file length and last write time to match, stored in the
         // firstSeenTicks and lastPlayedTicks fields.
-        if (cached != null && cached.firstSeenTicks == fo.Length && cached.lastPlayedTicks == fo.LastWriteTimeUtc.Ticks)
+        if (cached != null && cached.firstSeenTicks == file.Length && cached.lastPlayedTicks == file.LastWriteTimeUtc.Ticks)
         {
             return cached;
         }
 
-        state.Result = TrackKeyResultFactory.A(fo.FullName);
+        state.Result = TrackKeyResultFactory.Create(file.FullName);
         // User-edited fields survive a re-analysis of a changed file.
         if (cached != null)
         {
@@ -47,23 +47,23 @@ internal static class AudioKeyAnalyzer
 
         state.ChordScores = new Dictionary<string, double>();
         state.ChordMatches = new Dictionary<string, ChordMatch>();
-        state.Strengths = new List<double>();
+        state.Tempos = new List<double>();
         state.SampleBuffer = new float[8192];
-        state.Detector = null;
-        state.FrameSize = 0;
-        state.SamplesInFrame = 0;
+        state.Analyzer = null;
+        state.SampleRate = 0;
+        state.SamplesInSegment = 0;
         state.TotalSamples = 0L;
         state.LastSamples = 0L;
         state.TotalWeight = 0.0;
-        state.OnFrameFull = state.FlushSegment;
+        state.OnSegmentFull = state.FlushSegment;
 
-        MediaLoader.Load(path, new Action<int>(state.Initialize), new Action<float[], int>(state.ProcessSamples), state.CancelToken);
+        MediaLoader.Load(path, state.Initialize, state.ProcessSamples, state.CancelToken);
         state.CancelToken.ThrowIfCancellationRequested();
-        // Flushes the final partial segment, which never reached a full eight-frame block.
-        state.OnFrameFull();
+        // Flushes the final partial segment, which never reached a full eight-second segment.
+        state.OnSegmentFull();
 
-        // Length in frames; for example 441000 samples with frame size 1024 gives about 430.7.
-        state.Result.tempoScore = state.FrameSize > 0 ? state.TotalSamples / (double)state.FrameSize : 0.0;
+        // Length in seconds; for example 441000 samples at 44100 Hz give 10.
+        state.Result.tempoScore = state.SampleRate > 0 ? state.TotalSamples / (double)state.SampleRate : 0.0;
         if (state.ChordScores.Count > 0)
         {
             string key = state.ChordScores.OrderByDescending(entry => entry.Value).First().Key;
@@ -74,14 +74,14 @@ internal static class AudioKeyAnalyzer
             state.Result.beatOffset = Math.Min(1.0, state.ChordScores[key] / Math.Max(state.TotalWeight, 0.001));
         }
 
-        if (state.Strengths.Count != 0)
+        if (state.Tempos.Count != 0)
         {
-            state.Strengths.Sort();
-            // Upper median; for four strengths the third smallest is taken.
-            state.Result.beatInterval = state.Strengths[state.Strengths.Count / 2];
+            state.Tempos.Sort();
+            // Upper median; for four tempos the third smallest is taken.
+            state.Result.beatInterval = state.Tempos[state.Tempos.Count / 2];
         }
-        state.Result.firstSeenTicks = fo.Length;
-        state.Result.lastPlayedTicks = fo.LastWriteTimeUtc.Ticks;
+        state.Result.firstSeenTicks = file.Length;
+        state.Result.lastPlayedTicks = file.LastWriteTimeUtc.Ticks;
 
         library.AddOrUpdate(state.Result);
         return state.Result;
@@ -100,24 +100,24 @@ internal static class AudioKeyAnalyzer
             return null;
         }
         note = note.Replace(AppNames.Strings.k(), AppNames.Strings.K()).Replace(AppNames.Strings.l(), AppNames.Strings.L());
-        int num = AppNames.Strings.al().IndexOf(char.ToUpperInvariant(note[0]));
-        if (num < 0)
+        int index = AppNames.Strings.al().IndexOf(char.ToUpperInvariant(note[0]));
+        if (index < 0)
         {
             return null;
         }
 
         if (note.Length > 1 && note[1] == '#')
         {
-            num++;
+            index++;
         }
 
         if (note.Length > 1 && note[1] == 'b')
         {
-            num--;
+            index--;
         }
         // Adding 12 to the remainder keeps the index non-negative for any shift; for example 0
         // with -1 gives 11.
-        int num2 = ((num + semitones) % 12 + 12) % 12;
+        int shifted = ((index + semitones) % 12 + 12) % 12;
         string[] noteNames = new string[]
         {
             AppNames.Strings.aM(),
@@ -133,7 +133,7 @@ internal static class AudioKeyAnalyzer
             AppNames.Strings.aR(),
             AppNames.Strings.ar()
         };
-        return noteNames[num2];
+        return noteNames[shifted];
     }
 
     public static string ConvertKeyNotation(string root, string quality)
@@ -155,15 +155,15 @@ internal static class AudioKeyAnalyzer
 
         public Dictionary<string, ChordMatch> ChordMatches;
 
-        public List<double> Strengths;
+        public List<double> Tempos;
 
         public float[] SampleBuffer;
 
-        public TempoAnalyzer Detector;
+        public TempoAnalyzer Analyzer;
 
-        public int FrameSize;
+        public int SampleRate;
 
-        public int SamplesInFrame;
+        public int SamplesInSegment;
 
         public long TotalSamples;
 
@@ -171,7 +171,7 @@ internal static class AudioKeyAnalyzer
 
         public double TotalWeight;
 
-        public Action OnFrameFull;
+        public Action OnSegmentFull;
 
         public CancellationToken CancelToken;
 
@@ -183,80 +183,80 @@ internal static class AudioKeyAnalyzer
         {
             CancelToken.ThrowIfCancellationRequested();
             // Nothing to score before Initialize or after an exact-boundary flush.
-            if (SamplesInFrame == 0 || FrameSize <= 0)
+            if (SamplesInSegment == 0 || SampleRate <= 0)
             {
                 return;
             }
 
-            double num = LastSamples / (double)FrameSize;
-            double num2 = TotalSamples / (double)FrameSize;
-            ChordMatch match = Detector.AnalyzeQuick();
-            CuePoint obj = new CuePoint { beginTime = num, endTime = num2 };
+            double start = LastSamples / (double)SampleRate;
+            double end = TotalSamples / (double)SampleRate;
+            ChordMatch match = Analyzer.AnalyzeQuick();
+            CuePoint cue = new CuePoint { beginTime = start, endTime = end };
             if (match != null)
             {
-                if (match.Strength > 0.0)
+                if (match.Tempo > 0.0)
                 {
-                    Strengths.Add(match.Strength);
+                    Tempos.Add(match.Tempo);
                 }
 
                 if (!string.IsNullOrEmpty(match.Root))
                 {
-                    obj.name = match.Root;
-                    obj.note = match.Quality;
-                    obj.weight = match.Confidence;
+                    cue.name = match.Root;
+                    cue.note = match.Quality;
+                    cue.weight = match.Confidence;
                     string key = match.Root + AppNames.Strings.bI() + match.Quality;
-                    ChordScores.TryGetValue(key, out double val);
+                    ChordScores.TryGetValue(key, out double score);
                     // Time-weighted score; low-confidence matches still count at least 0.05 per
-                    // frame of duration.
-                    ChordScores[key] = val + ((num2 - num) * Math.Max(0.05, match.Confidence));
+                    // second of duration.
+                    ChordScores[key] = score + ((end - start) * Math.Max(0.05, match.Confidence));
                     ChordMatches[key] = match;
-                    TotalWeight += num2 - num;
+                    TotalWeight += end - start;
                 }
             }
 
-            CuePoint lastObj = Result.cuePoints.Count == 0 ? null : Result.cuePoints[Result.cuePoints.Count - 1];
+            CuePoint lastCue = Result.cuePoints.Count == 0 ? null : Result.cuePoints[Result.cuePoints.Count - 1];
             // Adjacent segments with the same chord are merged, weight becoming the
             // duration-weighted mean.
-            if (lastObj != null && lastObj.name == obj.name && lastObj.note == obj.note)
+            if (lastCue != null && lastCue.name == cue.name && lastCue.note == cue.note)
             {
-                double lastDur = lastObj.endTime - lastObj.beginTime;
-                double nextDur = obj.endTime - obj.beginTime;
-                lastObj.weight = ((lastDur * lastObj.weight) + (nextDur * obj.weight)) / (lastDur + nextDur);
-                lastObj.endTime = obj.endTime;
+                double lastDur = lastCue.endTime - lastCue.beginTime;
+                double nextDur = cue.endTime - cue.beginTime;
+                lastCue.weight = ((lastDur * lastCue.weight) + (nextDur * cue.weight)) / (lastDur + nextDur);
+                lastCue.endTime = cue.endTime;
             }
             else
             {
-                Result.cuePoints.Add(obj);
+                Result.cuePoints.Add(cue);
             }
-            Detector.Reset();
-            SamplesInFrame = 0;
+            Analyzer.Reset();
+            SamplesInSegment = 0;
             LastSamples = TotalSamples;
         }
 
-        public void Initialize(int frameSize)
+        public void Initialize(int sampleRate)
         {
-            FrameSize = frameSize;
-            Detector = new TempoAnalyzer(frameSize);
+            SampleRate = sampleRate;
+            Analyzer = new TempoAnalyzer(sampleRate);
         }
 
         public void ProcessSamples(float[] samples, int count)
         {
             for (int i = 0; i < count;)
             {
-                // A segment is eight frames; chunks never cross that boundary or exceed the
+                // A segment is eight seconds; chunks never cross that boundary or exceed the
                 // 8192-sample buffer.
-                int num = FrameSize * 8 - SamplesInFrame;
-                int num2 = Math.Min(Math.Min(count - i, num), SampleBuffer.Length);
-                Array.Copy(samples, i, SampleBuffer, 0, num2);
-                Detector.Append(SampleBuffer, num2);
-                i += num2;
-                TotalSamples += num2;
-                SamplesInFrame += num2;
-                // Flush fires exactly at the boundary, resetting SamplesInFrame before the next
+                int room = SampleRate * 8 - SamplesInSegment;
+                int chunk = Math.Min(Math.Min(count - i, room), SampleBuffer.Length);
+                Array.Copy(samples, i, SampleBuffer, 0, chunk);
+                Analyzer.Append(SampleBuffer, chunk);
+                i += chunk;
+                TotalSamples += chunk;
+                SamplesInSegment += chunk;
+                // Flush fires exactly at the boundary, resetting SamplesInSegment before the next
                 // chunk.
-                if (SamplesInFrame == FrameSize * 8)
+                if (SamplesInSegment == SampleRate * 8)
                 {
-                    OnFrameFull();
+                    OnSegmentFull();
                 }
             }
         }

@@ -13,17 +13,17 @@ internal sealed class ChordMatch
 
     public double Confidence;
 
-    public double Strength;
+    public double Tempo;
 
-    public double Score;
+    public double Duration;
 
     public long SampleCount;
 
-    public double Energy;
+    public double Margin;
 
-    public int StartIndex;
+    public int StrongChords;
 
-    public int EndIndex;
+    public int StrongPitches;
 
-    public double Loudness;
+    public double TopChordShare;
 }

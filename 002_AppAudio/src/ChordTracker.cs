@@ -17,27 +17,27 @@ namespace App.Audio {
             internal double Time;
             internal double Strength;
             internal double Confidence;
-            internal double Score;
+            internal double Margin;
             internal long Sequence;
-            internal int Repeats;
+            internal int StrongChords;
         }
 
         private sealed class ChordGroup {
             internal string Root;
             internal string Mode;
             internal List<ChordObservation> Observations;
-            internal ChordObservation CurrentObservation;
-            internal ChordObservation NextObservation;
+            internal ChordObservation PrimaryObservation;
+            internal ChordObservation FallbackObservation;
             internal double Score;
         }
 
         private sealed class TimeWindowFilter {
-            public double Center;
+            public double Now;
 
-            public bool IsNearCenter(ChordObservation observation) {
+            public bool IsRecent(ChordObservation observation) {
                 // Keeps observations no more than 0.05 s after time, at most 10 s before it, and
                 // never from the first 3 s.
-                return observation.Time <= Center + 0.05 && Center - observation.Time <= LookbackSeconds && observation.Time >= 3;
+                return observation.Time <= Now + 0.05 && Now - observation.Time <= LookbackSeconds && observation.Time >= 3;
             }
         }
 
@@ -83,26 +83,26 @@ namespace App.Audio {
                 lastObservedAt[AppNames.Strings.Dt()] = time;
                 // Weak, empty or non-finite matches clear the primary slot and the stable run, so
                 // it cannot outlive the evidence.
-                if (match == null || match.SampleCount <= 0L || !IsFinite(match.Score) || match.Score < 2.5 || !IsFinite(match.Confidence) || !IsFinite(match.Energy) || match.Confidence < 0.45 || match.Energy < 0.015) {
+                if (match == null || match.SampleCount <= 0L || !IsFinite(match.Duration) || match.Duration < 2.5 || !IsFinite(match.Confidence) || !IsFinite(match.Margin) || match.Confidence < 0.45 || match.Margin < 0.015) {
                     observations.Remove(AppNames.Strings.Dt());
                     stableRoot = null;
                     return;
                 }
-                bool steady = match.StartIndex >= 2 && IsFinite(match.Loudness) && match.Loudness <= 0.85;
+                bool steady = match.StrongChords >= 2 && IsFinite(match.TopChordShare) && match.TopChordShare <= 0.85;
                 // strictMatch only applies to non-steady matches, and it later makes
                 // SelectStableChord demand fallback agreement and 1.8 s of stability.
-                strictMatch = !steady && match.EndIndex >= 4 && match.Confidence >= 0.75 && match.Energy >= 0.12;
-                if (!steady && !strictMatch || match.Confidence < 0.52 || match.Energy < 0.035) stableRoot = null;
+                strictMatch = !steady && match.StrongPitches >= 4 && match.Confidence >= 0.75 && match.Margin >= 0.12;
+                if (!steady && !strictMatch || match.Confidence < 0.52 || match.Margin < 0.035) stableRoot = null;
                 else if (stableRoot != match.Root || stableMode != match.Quality) {
                     stableRoot = match.Root;
                     stableMode = match.Quality;
                     stableSince = time;
                 }
                 double weight = Clamp01(match.Confidence);
-                // Example: confidence 0.9 with StartIndex 1 gives 0.9 × 0.55 × 0.26 ≈ 0.129
+                // Example: confidence 0.9 with StrongChords 1 gives 0.9 × 0.55 × 0.26 ≈ 0.129
                 // strength.
-                if (match.StartIndex < 2 || match.Loudness > 0.85) weight *= 0.55;
-                Store(AppNames.Strings.Dt(), match.Root, match.Quality, time, 0.26 * weight, match.Confidence, match.Energy, match.StartIndex);
+                if (match.StrongChords < 2 || match.TopChordShare > 0.85) weight *= 0.55;
+                Store(AppNames.Strings.Dt(), match.Root, match.Quality, time, 0.26 * weight, match.Confidence, match.Margin, match.StrongChords);
             }
         }
 
@@ -121,7 +121,7 @@ namespace App.Audio {
                 // The fallback counts only within 4 s of the primary and at most 5 s old.
                 bool hasFallback = observations.TryGetValue(AppNames.Strings.DU(), out ChordObservation fallback) && Math.Abs(fallback.Time - primary.Time) <= 4 && time - fallback.Time <= 5;
                 bool sameChord = hasFallback && fallback.Root == primary.Root && fallback.Mode == primary.Mode;
-                bool confident = primary.Confidence >= 0.7 && primary.Score >= 0.09 && primary.Time - stableSince >= 0.9;
+                bool confident = primary.Confidence >= 0.7 && primary.Margin >= 0.09 && primary.Time - stableSince >= 0.9;
                 // Maps a root to its key index, adding 3 semitones for one mode, so A and C can
                 // share an index. An unknown root gives -1, or 2 with the offset.
                 bool relatedKey = hasFallback && GetKeyIndex(fallback.Root, fallback.Mode) == GetKeyIndex(primary.Root, primary.Mode);
@@ -186,7 +186,7 @@ namespace App.Audio {
                     double requiredSpan = isConfirmed ? 4 : 2;
                     // Needs 8 s without a primary observation and 4 s otherwise, compared with 2 s
                     // for an unconfirmed chord.
-                    if (isConfirmed && best.CurrentObservation == null) requiredSpan = 8;
+                    if (isConfirmed && best.PrimaryObservation == null) requiredSpan = 8;
                     if (candidateHits >= 2 && candidateLastTime - candidateFirstTime >= requiredSpan) {
                         currentRoot = best.Root;
                         currentMode = best.Mode;
@@ -203,8 +203,8 @@ namespace App.Audio {
 
         private List<ChordObservation> GetRecentObservations(double time) {
             TimeWindowFilter filter = new TimeWindowFilter();
-            filter.Center = time;
-            return observations.Values.Where(filter.IsNearCenter).ToList();
+            filter.Now = time;
+            return observations.Values.Where(filter.IsRecent).ToList();
         }
 
         public ChordEvent GetBestChord(double time) {
@@ -230,14 +230,14 @@ namespace App.Audio {
             return IsFinite(time) && time >= 0 && (!lastObservedAt.TryGetValue(slot, out previous) || time > previous + 0.05);
         }
 
-        private void Store(string slot, string root, string mode, double time, double strength, double confidence, double score, int repeats) {
+        private void Store(string slot, string root, string mode, double time, double strength, double confidence, double margin, int strongChords) {
             // An unrecognised root or mode removes the slot, leaving nothing stale in it.
             root = NormalizeRoot(root); mode = NormalizeMode(mode);
             if (root == null || mode == null) {
                 observations.Remove(slot);
                 return;
             }
-            observations[slot] = new ChordObservation { Slot = slot, Root = root, Mode = mode, Time = time, Strength = strength, Confidence = confidence, Score = score, Sequence = ++sequence, Repeats = repeats };
+            observations[slot] = new ChordObservation { Slot = slot, Root = root, Mode = mode, Time = time, Strength = strength, Confidence = confidence, Margin = margin, Sequence = ++sequence, StrongChords = strongChords };
         }
 
         private static List<ChordGroup> GroupObservations(List<ChordObservation> items) {
@@ -245,8 +245,8 @@ namespace App.Audio {
             foreach (IGrouping<string, ChordObservation> grouping in items.GroupBy(GetKey)) {
                 ChordObservation first = grouping.First();
                 ChordGroup group = new ChordGroup { Root = first.Root, Mode = first.Mode, Observations = grouping.ToList() };
-                group.CurrentObservation = group.Observations.Find(IsPrimary);
-                group.NextObservation = group.Observations.Find(IsFallback);
+                group.PrimaryObservation = group.Observations.Find(IsPrimary);
+                group.FallbackObservation = group.Observations.Find(IsFallback);
                 // Capped at 0.43, so one slot's strength alone cannot settle a close race.
                 group.Score = Math.Min(0.43, group.Observations.Sum(GetStrength));
                 groups.Add(group);
@@ -260,18 +260,18 @@ namespace App.Audio {
         }
 
         private static bool HasSupport(ChordGroup group) {
-            if (group.NextObservation != null) return true;
-            return group.CurrentObservation != null && group.CurrentObservation.Confidence >= 0.65 && group.CurrentObservation.Score >= 0.08 && group.CurrentObservation.Repeats >= 2;
+            if (group.FallbackObservation != null) return true;
+            return group.PrimaryObservation != null && group.PrimaryObservation.Confidence >= 0.65 && group.PrimaryObservation.Margin >= 0.08 && group.PrimaryObservation.StrongChords >= 2;
         }
 
         private static bool IsWellEstablished(ChordGroup group) {
             if (group.Observations.Count == 0 || group.Mode == null) return false;
             double latest = group.Observations.Max(GetTime);
             if (latest < 6) return false;
-            // Needs the latest observation at 8 s or more, both slots and at least 2 repeats;
-            // otherwise 12 s, confidence 0.7 and score 0.1.
-            if (group.CurrentObservation != null && group.NextObservation != null && group.CurrentObservation.Repeats >= 2 && latest >= 8) return true;
-            return group.CurrentObservation != null && latest >= 12 && group.CurrentObservation.Confidence >= 0.7 && group.CurrentObservation.Score >= 0.1 && group.CurrentObservation.Repeats >= 2;
+            // Needs the latest observation at 8 s or more, both slots and at least 2 strong chords;
+            // otherwise 12 s, confidence 0.7 and margin 0.1.
+            if (group.PrimaryObservation != null && group.FallbackObservation != null && group.PrimaryObservation.StrongChords >= 2 && latest >= 8) return true;
+            return group.PrimaryObservation != null && latest >= 12 && group.PrimaryObservation.Confidence >= 0.7 && group.PrimaryObservation.Margin >= 0.1 && group.PrimaryObservation.StrongChords >= 2;
         }
 
         private void TrackCandidate(ChordGroup group) {

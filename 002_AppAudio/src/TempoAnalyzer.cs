@@ -273,7 +273,7 @@ namespace App.Audio
                 {
                     result = new ChordMatch
                     {
-                        Score = duration
+                        Duration = duration
                     };
                 }
 
@@ -291,7 +291,7 @@ namespace App.Audio
                 {
                     if (state.KeyVotes[pc] >= Math.Max(1.3, state.EnergySum * 0.045))
                     {
-                        ++result.EndIndex;
+                        ++result.StrongPitches;
                     }
 
                     var majorVote = state.MajorVotes[pc];
@@ -300,18 +300,18 @@ namespace App.Audio
                     voteMax = Math.Max(voteMax, Math.Max(majorVote, minorVote));
                     if (majorVote >= threshold)
                     {
-                        ++result.StartIndex;
+                        ++result.StrongChords;
                     }
 
                     if (minorVote >= threshold)
                     {
-                        ++result.StartIndex;
+                        ++result.StrongChords;
                     }
                 }
 
                 // Share of the single strongest chord among all chord votes. It is 0 when nothing
                 // voted.
-                result.Loudness = voteSum > 0d ? voteMax / voteSum : 0d;
+                result.TopChordShare = voteSum > 0d ? voteMax / voteSum : 0d;
                 lock (syncRoot)
                 {
                     // A Reset during the unlocked analysis makes this result describe discarded
@@ -396,13 +396,13 @@ namespace App.Audio
             {
                 result = new ChordMatch
                 {
-                    Score = duration
+                    Duration = duration
                 };
             }
 
             if (result != null)
             {
-                result.Strength = tempo;
+                result.Tempo = tempo;
             }
 
             return result;
@@ -868,9 +868,9 @@ namespace App.Audio
                 Quality = bestIsMinor ? Strings.M() : Strings.m(),
                 Label = rootName + (bestIsMinor ? Strings.aT() : Strings.@as()),
                 Confidence = Math.Min(0.98, (0.42 * best + 2.6 * margin) * Math.Min(1d, frames / 8d)),
-                Energy = margin,
-                Strength = 0d,
-                Score = duration
+                Margin = margin,
+                Tempo = 0d,
+                Duration = duration
             };
         }
 

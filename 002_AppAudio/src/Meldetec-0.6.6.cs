@@ -58,20 +58,20 @@ namespace App.Audio
         public static IList<DisplayItem> GetDevices()
         {
             List<DisplayItem> list = new List<DisplayItem>();
-            uint num = midiOutGetNumDevs();
+            uint count = midiOutGetNumDevs();
             // The struct size is passed so that the W variant of the call fills exactly this
             // layout.
             uint size = (uint)Marshal.SizeOf(typeof(MidiOutCaps));
-            for (uint num2 = 0u; num2 < num; num2++)
+            for (uint device = 0u; device < count; device++)
             {
                 // Devices whose capabilities cannot be read are skipped. Their Index still holds
                 // the winmm device number, so indexes in the list can have gaps.
-                if (midiOutGetDevCaps(new UIntPtr(num2), out var p, size) == 0u)
+                if (midiOutGetDevCaps(new UIntPtr(device), out var caps, size) == 0u)
                 {
                     list.Add(new DisplayItem
                     {
-                        Index = (int)num2,
-                        Text = p.ProductName
+                        Index = (int)device,
+                        Text = caps.ProductName
                     });
                 }
             }
@@ -84,13 +84,13 @@ namespace App.Audio
             {
                 throw new ArgumentOutOfRangeException(Strings.Cc());
             }
-            uint num = midiOutOpen(out _handle, (uint)deviceId, IntPtr.Zero, IntPtr.Zero, 0u);
-            if (num != 0)
+            uint result = midiOutOpen(out _handle, (uint)deviceId, IntPtr.Zero, IntPtr.Zero, 0u);
+            if (result != 0)
             {
                 // The handle is cleared before the throw, so that a later Dispose does not try to
                 // close an unopened handle.
                 _handle = IntPtr.Zero;
-                CheckResult(num, Strings.CD());
+                CheckResult(result, Strings.CD());
             }
         }
 
@@ -98,8 +98,8 @@ namespace App.Audio
         {
             // Both values are parsed before the lock is taken, so a bad argument throws without
             // sending anything and without holding the lock.
-            int num = NoteNameToMidiNumber(note);
-            int num2 = ParseOnOff(state);
+            int root = NoteNameToMidiNumber(note);
+            int mode = ParseOnOff(state);
             bool lockTaken = false;
             try
             {
@@ -112,8 +112,8 @@ namespace App.Audio
                 }
                 // The root is sent before the mode. If the first send throws, the mode message is
                 // never sent.
-                SendControlChange(20, num);
-                SendControlChange(21, num2);
+                SendControlChange(NoteController, root);
+                SendControlChange(ModeController, mode);
             }
             finally
             {
@@ -153,62 +153,62 @@ namespace App.Audio
             {
                 throw new ArgumentException(Strings.CE(), Strings.BZ());
             }
-            string text = note.Trim();
-            int num;
-            switch (char.ToUpperInvariant(text[0]))
+            string name = note.Trim();
+            int pitchClass;
+            switch (char.ToUpperInvariant(name[0]))
             {
                 case 'C':
-                    num = 0;
+                    pitchClass = 0;
                     break;
                 case 'D':
-                    num = 2;
+                    pitchClass = 2;
                     break;
                 case 'E':
-                    num = 4;
+                    pitchClass = 4;
                     break;
                 case 'F':
-                    num = 5;
+                    pitchClass = 5;
                     break;
                 case 'G':
-                    num = 7;
+                    pitchClass = 7;
                     break;
                 case 'A':
-                    num = 9;
+                    pitchClass = 9;
                     break;
                 case 'B':
-                    num = 11;
+                    pitchClass = 11;
                     break;
                 default:
                     throw new ArgumentException(Strings.Ce(), Strings.BZ());
             }
-            // Only a single letter or a letter plus one accidental is accepted. Any longer text is
+            // Only a single letter or a letter plus one accidental is accepted. Any longer name is
             // rejected, so "C##" never reaches the wrap below.
-            if (text.Length == 2)
+            if (name.Length == 2)
             {
-                switch (text[1])
+                switch (name[1])
                 {
                     case '#':
                     case '♯':
-                        num++;
+                        pitchClass++;
                         break;
                     case 'b':
                     case '♭':
-                        num--;
+                        pitchClass--;
                         break;
                     default:
                         throw new ArgumentException(Strings.CF(), Strings.BZ());
                 }
             }
-            else if (text.Length != 1)
+            else if (name.Length != 1)
             {
                 throw new ArgumentException(Strings.Ce(), Strings.BZ());
             }
             // Wraps flats below C and sharps above B into 0..11, so "Cb" becomes 11 and "B#"
             // becomes 0.
-            num = (num + 12) % 12;
+            pitchClass = (pitchClass + 12) % 12;
             // Spreads the pitch class 0..11 over the controller range 0..127, rounding to nearest.
             // For example D (2) gives (254 + 5) / 11 = 23 and B (11) gives 127.
-            return (num * 127 + 5) / 11;
+            return (pitchClass * 127 + 5) / 11;
         }
 
         internal static int ParseOnOff(string state)
@@ -217,12 +217,12 @@ namespace App.Audio
             {
                 throw new ArgumentException(Strings.Cf(), Strings.Bz());
             }
-            string text = state.Trim().ToLowerInvariant();
-            if (text == Strings.CG() || text == Strings.n())
+            string value = state.Trim().ToLowerInvariant();
+            if (value == Strings.CG() || value == Strings.n())
             {
                 return 0;
             }
-            if (text == Strings.Cg() || text == Strings.O())
+            if (value == Strings.Cg() || value == Strings.O())
             {
                 return 127;
             }
@@ -234,8 +234,8 @@ namespace App.Audio
             // Packs a MIDI short message: status byte in the low byte, controller number in the
             // second, value in the third. With controller 20 and value 58 it gives 176 + 5120 +
             // 3801088 = 3806384.
-            uint num = (uint)(176 + (controller << 8) + (value << 16));
-            CheckResult(midiOutShortMsg(_handle, num), Strings.Ch());
+            uint message = (uint)(ControlChange + (controller << 8) + (value << 16));
+            CheckResult(midiOutShortMsg(_handle, message), Strings.Ch());
         }
 
         private static void CheckResult(uint result, string operation)
@@ -270,9 +270,8 @@ namespace App.Audio
 
         public void Reset()
         {
-            bool flag = false;
-            IsForced = flag;
-            IsSyncing = flag;
+            IsForced = false;
+            IsSyncing = false;
             // Setting both to -1 lets the next valid key always count as a change.
             _lastRoot = (_lastMode = -1);
             StatusMessage = null;
@@ -330,17 +329,17 @@ namespace App.Audio
             {
                 StatusMessage = ex.Message;
             }
-            catch (UnauthorizedAccessException ex2)
+            catch (UnauthorizedAccessException ex)
             {
-                StatusMessage = ex2.Message;
+                StatusMessage = ex.Message;
             }
-            catch (XmlException ex3)
+            catch (XmlException ex)
             {
-                StatusMessage = ex3.Message;
+                StatusMessage = ex.Message;
             }
-            catch (System.Security.SecurityException ex4)
+            catch (System.Security.SecurityException ex)
             {
-                StatusMessage = ex4.Message;
+                StatusMessage = ex.Message;
             }
         }
     }
@@ -361,11 +360,11 @@ namespace App.Audio
 
         public void Save(string note, string mode)
         {
-            if (!TryParseNote(note, mode, out var x, out var x2))
+            if (!TryParseNote(note, mode, out var root, out var modeIndex))
             {
                 throw new ArgumentException(Strings.Cj());
             }
-            XmlDocument obj = new XmlDocument
+            XmlDocument document = new XmlDocument
             {
                 XmlResolver = null
             };
@@ -373,43 +372,41 @@ namespace App.Audio
             // with the wrong name throws rather than being overwritten.
             if (File.Exists(_path))
             {
-                string inputUri = _path;
                 XmlReaderSettings settings = new XmlReaderSettings
                 {
                     DtdProcessing = DtdProcessing.Prohibit,
                     XmlResolver = null,
                     MaxCharactersInDocument = 65536L
                 };
-                using (XmlReader reader = XmlReader.Create(inputUri, settings))
+                using (XmlReader reader = XmlReader.Create(_path, settings))
                 {
-                    obj.Load(reader);
+                    document.Load(reader);
                 }
-                if (obj.DocumentElement == null || obj.DocumentElement.Name != Strings.CK())
+                if (document.DocumentElement == null || document.DocumentElement.Name != Strings.CK())
                 {
                     throw new XmlException(Strings.Ck());
                 }
             }
             else
             {
-                obj.LoadXml(Strings.CL());
+                document.LoadXml(Strings.CL());
             }
-            SetSetting(obj, Strings.Cl(), x);
-            SetSetting(obj, Strings.CM(), x2);
+            SetSetting(document, Strings.Cl(), root);
+            SetSetting(document, Strings.CM(), modeIndex);
             // The new content is written to a uniquely named file next to the target first. It is
             // then swapped in, so readers see either the old file or the new one.
             Directory.CreateDirectory(Path.GetDirectoryName(_path));
-            string text = _path + Strings.Cm() + Guid.NewGuid().ToString(Strings.bG()) + Strings.bg();
+            string tempPath = _path + Strings.Cm() + Guid.NewGuid().ToString(Strings.bG()) + Strings.bg();
             try
             {
-                string outputUri = text;
-                XmlWriterSettings settings2 = new XmlWriterSettings
+                XmlWriterSettings writerSettings = new XmlWriterSettings
                 {
                     Encoding = new UTF8Encoding(false),
                     Indent = true
                 };
-                using (XmlWriter writer = XmlWriter.Create(outputUri, settings2))
+                using (XmlWriter writer = XmlWriter.Create(tempPath, writerSettings))
                 {
-                    obj.Save(writer);
+                    document.Save(writer);
                 }
                 DateTime utcNow = DateTime.UtcNow;
                 // The temporary file's write time is forced later than the current file's, even by
@@ -422,25 +419,25 @@ namespace App.Audio
                         utcNow = lastWriteTimeUtc.AddMilliseconds(1.0);
                     }
                 }
-                File.SetLastWriteTimeUtc(text, utcNow);
+                File.SetLastWriteTimeUtc(tempPath, utcNow);
                 // File.Replace needs an existing destination. The first save moves the file into
                 // place instead.
                 if (File.Exists(_path))
                 {
-                    File.Replace(text, _path, null);
+                    File.Replace(tempPath, _path, null);
                 }
                 else
                 {
-                    File.Move(text, _path);
+                    File.Move(tempPath, _path);
                 }
             }
             finally
             {
                 // If writing or swapping fails, the temporary file is removed. After a successful
                 // swap it no longer exists, so nothing is deleted.
-                if (File.Exists(text))
+                if (File.Exists(tempPath))
                 {
-                    File.Delete(text);
+                    File.Delete(tempPath);
                 }
             }
         }
@@ -532,9 +529,9 @@ namespace App.Audio
         {
             // Only an absolute https address on the expected host and port 443 is accepted. It
             // must also have no user info, the exact expected path, and no query or fragment.
-            if (!string.IsNullOrWhiteSpace(address) && Uri.TryCreate(address, UriKind.Absolute, out var result) && result.Scheme == Uri.UriSchemeHttps && string.Equals(result.Host, Strings.D(), StringComparison.OrdinalIgnoreCase) && result.Port == 443 && result.UserInfo.Length == 0 && result.AbsolutePath == Strings.Cp())
+            if (!string.IsNullOrWhiteSpace(address) && Uri.TryCreate(address, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps && string.Equals(uri.Host, Strings.D(), StringComparison.OrdinalIgnoreCase) && uri.Port == 443 && uri.UserInfo.Length == 0 && uri.AbsolutePath == Strings.Cp())
             {
-                return result.Query.Length == 0 && result.Fragment.Length == 0;
+                return uri.Query.Length == 0 && uri.Fragment.Length == 0;
             }
             return false;
         }

@@ -212,13 +212,13 @@ namespace App.Audio
             // The buffer has room for 4096 output frames at ratio 2 (8192 source frames) plus both
             // kernel edges.
             var buffer = new float[(2 * BlockFrames + coefficientsPerTap + 2) * channels];
-            var outputBuffer = new float[4096 * channels];
+            var outputBuffer = new float[BlockFrames * channels];
             var outputBytes = new byte[outputBuffer.Length * sizeof(float)];
             long outputFrame = 0;
             while (outputFrame < frameCount)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var outputFrames = (int)Math.Min(4096, frameCount - outputFrame);
+                var outputFrames = (int)Math.Min(BlockFrames, frameCount - outputFrame);
                 // The kernel reaches taps frames before the first position, so the window may
                 // start at a negative frame, which reads as silence.
                 var firstSourceFrame = (long)Math.Floor(outputFrame * ratio) - taps;
@@ -441,12 +441,12 @@ namespace App.Audio
         // <summary>Copies the frames unchanged when no time stretch is needed.</summary>
         private static void CopyFrames(SourceReader source, PcmWriter writer, long frameCount, CancellationToken cancellationToken)
         {
-            var buffer = new float[4096 * source.Channels];
+            var buffer = new float[BlockFrames * source.Channels];
             long outputFrame = 0;
             while (outputFrame < frameCount)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var outputFrames = (int)Math.Min(4096, frameCount - outputFrame);
+                var outputFrames = (int)Math.Min(BlockFrames, frameCount - outputFrame);
                 source.ReadFrames(outputFrame, buffer, outputFrames);
                 writer.WritePcm16(buffer, 0, outputFrames * source.Channels);
                 outputFrame += outputFrames;

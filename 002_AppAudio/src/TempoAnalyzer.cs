@@ -238,11 +238,11 @@ namespace App.Audio
                     for (var pc = 0; pc < PitchClassCount; pc++)
                     {
                         state.ChromaSum[pc] += energy * chroma[pc];
-                        state.KeyCorrelation[pc] += energy * bass[pc];
+                        state.BassSum[pc] += energy * bass[pc];
                         var bassWeight = Math.Max(0d, bass[pc] - 0.35);
                         var majorThird = chroma[(pc + 4) % PitchClassCount];
                         var minorThird = chroma[(pc + 3) % PitchClassCount];
-                        state.OnsetStrength[pc] += energy * bassWeight * (majorThird - minorThird);
+                        state.ThirdBiasSum[pc] += energy * bassWeight * (majorThird - minorThird);
                     }
 
                     var strongest = 0;
@@ -267,7 +267,7 @@ namespace App.Audio
                 // A key is only attempted with at least 3 voiced frames, which must also make up
                 // at least 15% of all frames seen. Otherwise only the duration is reported.
                 var result = state.ActiveFrames >= 3L && state.ActiveFrames >= state.FrameCount * 0.15
-                    ? EstimateKey(state.ChromaSum, state.KeyCorrelation, state.OnsetStrength, state.MajorVotes, state.MinorVotes, state.EnergySum, (int)Math.Min(2147483647L, state.ActiveFrames), duration)
+                    ? EstimateKey(state.ChromaSum, state.BassSum, state.ThirdBiasSum, state.MajorVotes, state.MinorVotes, state.EnergySum, (int)Math.Min(int.MaxValue, state.ActiveFrames), duration)
                     : null;
                 if (result == null)
                 {
@@ -355,7 +355,7 @@ namespace App.Audio
             var bass = new double[PitchClassCount];
             var chromaSum = new double[PitchClassCount];
             var bassSum = new double[PitchClassCount];
-            var onset = new double[PitchClassCount];
+            var thirdBiasSum = new double[PitchClassCount];
             var majorVotes = new double[PitchClassCount];
             var minorVotes = new double[PitchClassCount];
             var energySum = 0d;
@@ -381,7 +381,7 @@ namespace App.Audio
                     var bassWeight = Math.Max(0d, bass[pc] - 0.35);
                     var majorThird = chroma[(pc + 4) % PitchClassCount];
                     var minorThird = chroma[(pc + 3) % PitchClassCount];
-                    onset[pc] += energy * bassWeight * (majorThird - minorThird);
+                    thirdBiasSum[pc] += energy * bassWeight * (majorThird - minorThird);
                 }
 
                 VoteChord(chroma, energy, majorVotes, minorVotes);
@@ -389,7 +389,7 @@ namespace App.Audio
 
             var duration = samples.Length / rate;
             var result = activeFrames >= 3 && activeFrames >= frames * 0.15
-                ? EstimateKey(chromaSum, bassSum, onset, majorVotes, minorVotes, energySum, activeFrames, duration)
+                ? EstimateKey(chromaSum, bassSum, thirdBiasSum, majorVotes, minorVotes, energySum, activeFrames, duration)
                 : null;
             var tempo = EstimateTempo(samples);
             if (result == null && tempo > 0d)
@@ -790,7 +790,7 @@ namespace App.Audio
             }
         }
 
-        private static ChordMatch EstimateKey(double[] chroma, double[] bass, double[] onset, double[] majorVotes, double[] minorVotes, double energy, int frames, double duration)
+        private static ChordMatch EstimateKey(double[] chroma, double[] bass, double[] thirdBiasSum, double[] majorVotes, double[] minorVotes, double energySum, int activeFrames, double duration)
         {
             var maxChroma = 0d;
             var bassTotal = 0d;
@@ -824,7 +824,7 @@ namespace App.Audio
             for (var root = 0; root < PitchClassCount; root++)
             {
                 var bassBonus = bassTotal > 0d ? 0.05 * bass[root] / bassTotal : 0d;
-                var thirdBias = onset[root] / energy;
+                var thirdBias = thirdBiasSum[root] / energySum;
                 var fourth = (root + 5) % PitchClassCount;
                 var fifth = (root + 7) % PitchClassCount;
                 for (var quality = 0; quality < 2; quality++)
@@ -834,7 +834,7 @@ namespace App.Audio
                     // A key is backed by chords on its tonic, subdominant and dominant. In minor
                     // keys a minor dominant also counts.
                     var chordSupport = votes[root] + 0.24 * votes[fourth] + 0.16 * (majorVotes[fifth] + (quality == 1 ? minorVotes[fifth] : 0d));
-                    var score = bassBonus + (quality == 0 ? thirdBias : -thirdBias) + 0.55 * chordSupport / energy;
+                    var score = bassBonus + (quality == 0 ? thirdBias : -thirdBias) + 0.55 * chordSupport / energySum;
                     for (var i = 0; i < PitchClassCount; i++)
                     {
                         score += chroma[(root + i) % PitchClassCount] * profile[i];
@@ -867,7 +867,7 @@ namespace App.Audio
                 Root = rootName,
                 Quality = bestIsMinor ? Strings.M() : Strings.m(),
                 Label = rootName + (bestIsMinor ? Strings.aT() : Strings.@as()),
-                Confidence = Math.Min(0.98, (0.42 * best + 2.6 * margin) * Math.Min(1d, frames / 8d)),
+                Confidence = Math.Min(0.98, (0.42 * best + 2.6 * margin) * Math.Min(1d, activeFrames / 8d)),
                 Margin = margin,
                 Tempo = 0d,
                 Duration = duration
@@ -915,8 +915,8 @@ namespace App.Audio
             internal long ActiveFrames;
             internal double EnergySum;
             internal double[] ChromaSum = new double[PitchClassCount];
-            internal double[] KeyCorrelation = new double[PitchClassCount];
-            internal double[] OnsetStrength = new double[PitchClassCount];
+            internal double[] BassSum = new double[PitchClassCount];
+            internal double[] ThirdBiasSum = new double[PitchClassCount];
             internal double[] KeyVotes = new double[PitchClassCount];
             internal double[] MajorVotes = new double[PitchClassCount];
             internal double[] MinorVotes = new double[PitchClassCount];
@@ -927,8 +927,8 @@ namespace App.Audio
                 // state.
                 var copy = (AnalysisState)MemberwiseClone();
                 copy.ChromaSum = (double[])ChromaSum.Clone();
-                copy.KeyCorrelation = (double[])KeyCorrelation.Clone();
-                copy.OnsetStrength = (double[])OnsetStrength.Clone();
+                copy.BassSum = (double[])BassSum.Clone();
+                copy.ThirdBiasSum = (double[])ThirdBiasSum.Clone();
                 copy.KeyVotes = (double[])KeyVotes.Clone();
                 copy.MajorVotes = (double[])MajorVotes.Clone();
                 copy.MinorVotes = (double[])MinorVotes.Clone();

@@ -348,14 +348,14 @@ namespace App.Audio
                 var slot = slots[index] = new BufferSlot();
                 slot.dataPtr = Marshal.AllocHGlobal(readBuffer.Length);
                 slot.headerPtr = Marshal.AllocHGlobal((int)HeaderSize);
-                var waveform = new WaveHeader
+                var header = new WaveHeader
                 {
                     DataPointer = slot.dataPtr,
                     BufferLength = (uint)readBuffer.Length
                 };
                 // The header's other fields start at zero. Flags is then managed by Windows after
                 // the prepare call.
-                Marshal.StructureToPtr(waveform, slot.headerPtr, false);
+                Marshal.StructureToPtr(header, slot.headerPtr, false);
                 Check(WaveOutPrepareHeader(device, slot.headerPtr, HeaderSize), Strings.bx());
                 slot.prepared = true;
             }
@@ -512,22 +512,22 @@ namespace App.Audio
         }
 
         [DllImport("winmm.dll", EntryPoint = "waveOutOpen", ExactSpelling = true)]
-        private static extern uint WaveOutOpen(out IntPtr p0, UIntPtr p1, ref WaveFormat p2, IntPtr p3, IntPtr p4, uint p5);
+        private static extern uint WaveOutOpen(out IntPtr handle, UIntPtr deviceId, ref WaveFormat format, IntPtr callback, IntPtr instance, uint flags);
         [DllImport("winmm.dll", EntryPoint = "waveOutPrepareHeader", ExactSpelling = true)]
-        private static extern uint WaveOutPrepareHeader(IntPtr p0, IntPtr p1, uint p2);
+        private static extern uint WaveOutPrepareHeader(IntPtr handle, IntPtr header, uint headerSize);
         [DllImport("winmm.dll", EntryPoint = "waveOutWrite", ExactSpelling = true)]
-        private static extern uint WaveOutWrite(IntPtr p0, IntPtr p1, uint p2);
+        private static extern uint WaveOutWrite(IntPtr handle, IntPtr header, uint headerSize);
         [DllImport("winmm.dll", EntryPoint = "waveOutPause", ExactSpelling = true)]
-        private static extern uint WaveOutPause(IntPtr p0);
+        private static extern uint WaveOutPause(IntPtr handle);
         [DllImport("winmm.dll", EntryPoint = "waveOutRestart", ExactSpelling = true)]
-        private static extern uint WaveOutRestart(IntPtr p0);
+        private static extern uint WaveOutRestart(IntPtr handle);
         [DllImport("winmm.dll", EntryPoint = "waveOutReset", ExactSpelling = true)]
-        private static extern uint WaveOutReset(IntPtr p0);
+        private static extern uint WaveOutReset(IntPtr handle);
         [DllImport("winmm.dll", EntryPoint = "waveOutGetPosition", ExactSpelling = true)]
-        private static extern uint WaveOutGetPosition(IntPtr p0, ref MmTime p1, uint p2);
+        private static extern uint WaveOutGetPosition(IntPtr handle, ref MmTime time, uint timeSize);
         [DllImport("winmm.dll", EntryPoint = "waveOutUnprepareHeader", ExactSpelling = true)]
-        private static extern uint WaveOutUnprepareHeader(IntPtr p0, IntPtr p1, uint p2);
+        private static extern uint WaveOutUnprepareHeader(IntPtr handle, IntPtr header, uint headerSize);
         [DllImport("winmm.dll", EntryPoint = "waveOutClose", ExactSpelling = true)]
-        private static extern uint WaveOutClose(IntPtr p0);
+        private static extern uint WaveOutClose(IntPtr handle);
     }
 }

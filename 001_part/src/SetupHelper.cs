@@ -127,15 +127,15 @@ internal static class SetupHelper
             // Window handles can be reused after enumeration, so the owner is checked again before
             // any message is sent.
             if (pid != process.Id) continue;
-            UIntPtr ignored;
+            UIntPtr reply;
             // Sends WM_QUERYENDSESSION with an abort-if-hung, blocking 2-second timeout. A zero
             // return means the call failed or timed out, and a zero result means the window
             // refused to end. Either way, this window is skipped.
-            if (SendMessageTimeout(window, 0x0011, UIntPtr.Zero, new IntPtr(1), 0x0003, 2000, out ignored) == IntPtr.Zero ||
-                ignored == UIntPtr.Zero) continue;
+            if (SendMessageTimeout(window, 0x0011, UIntPtr.Zero, new IntPtr(1), 0x0003, 2000, out reply) == IntPtr.Zero ||
+                reply == UIntPtr.Zero) continue;
             // WM_ENDSESSION with wParam 1 tells the window the session really ends, so it can save
             // state before the quit below.
-            if (SendMessageTimeout(window, 0x0016, new UIntPtr(1), new IntPtr(1), 0x0003, 2000, out ignored) == IntPtr.Zero)
+            if (SendMessageTimeout(window, 0x0016, new UIntPtr(1), new IntPtr(1), 0x0003, 2000, out reply) == IntPtr.Zero)
                 continue;
             // WM_QUIT is posted to the window's thread because a quit message is not meant to go
             // through a window procedure.

@@ -130,10 +130,10 @@ internal sealed class AutostartManager
     {
         // The shortcut object comes from late-bound shell COM, so every member access goes through
         // cached dynamic call sites.
-        Type type = Type.GetTypeFromProgID(AppNames.Strings.af(), throwOnError: true);
-        object shell = Activator.CreateInstance(type);
+        Type shellType = Type.GetTypeFromProgID(AppNames.Strings.af(), throwOnError: true);
+        object shell = Activator.CreateInstance(shellType);
         object shortcut = null;
-        bool flag;
+        bool isMatch;
         try
         {
             if (BinderCache.CreateShortcutSite == null)
@@ -205,12 +205,12 @@ internal sealed class AutostartManager
                 }
                 // A match also needs the second read member to be empty; a non-empty value counts
                 // as not pointing here.
-                flag = string.IsNullOrEmpty(BinderCache.ResultConvertSite.Target(BinderCache.ResultConvertSite,
+                isMatch = string.IsNullOrEmpty(BinderCache.ResultConvertSite.Target(BinderCache.ResultConvertSite,
                     BinderCache.FullNameGetSite.Target(BinderCache.FullNameGetSite, shortcut)));
             }
             else
             {
-                flag = false;
+                isMatch = false;
             }
         }
         finally
@@ -221,21 +221,21 @@ internal sealed class AutostartManager
                     Binder.UnaryOperation(CSharpBinderFlags.None, ExpressionType.IsTrue, typeof(AutostartManager),
                         Arguments(CSharpArgumentInfoFlags.None)));
             }
-            if (BinderCache.EqualsNullSite == null)
+            if (BinderCache.NotEqualNullSite == null)
             {
-                BinderCache.EqualsNullSite = CallSite<Func<CallSite, object, object, object>>.Create(
+                BinderCache.NotEqualNullSite = CallSite<Func<CallSite, object, object, object>>.Create(
                     Binder.BinaryOperation(CSharpBinderFlags.None, ExpressionType.NotEqual, typeof(AutostartManager),
                         Arguments(CSharpArgumentInfoFlags.None, CSharpArgumentInfoFlags.Constant)));
             }
             // Shortcut stays null if creation threw, so it is released only when it was obtained;
             // the shell object is always released.
-            if (BinderCache.IsTrueSite.Target(BinderCache.IsTrueSite, BinderCache.EqualsNullSite.Target(BinderCache.EqualsNullSite, shortcut, null)))
+            if (BinderCache.IsTrueSite.Target(BinderCache.IsTrueSite, BinderCache.NotEqualNullSite.Target(BinderCache.NotEqualNullSite, shortcut, null)))
             {
                 Marshal.ReleaseComObject(shortcut);
             }
             Marshal.ReleaseComObject(shell);
         }
-        return flag;
+        return isMatch;
     }
 
     private static CSharpArgumentInfo[] Arguments(params CSharpArgumentInfoFlags[] flags)
@@ -249,13 +249,13 @@ internal sealed class AutostartManager
     }
 
     /// <summary>True for exceptions expected while installing (logged, never fatal).</summary>
-    internal static bool IsExpectedException(Exception w)
+    internal static bool IsExpectedException(Exception exception)
     {
         // IO, access, security and COM failures are the kinds this class can raise for shortcut
         // and marker work; anything else is treated as unexpected.
-        if (!(w is IOException) && !(w is UnauthorizedAccessException) && !(w is SecurityException))
+        if (!(exception is IOException) && !(exception is UnauthorizedAccessException) && !(exception is SecurityException))
         {
-            return w is COMException;
+            return exception is COMException;
         }
         return true;
     }
@@ -271,6 +271,6 @@ internal sealed class AutostartManager
         public static CallSite<Func<CallSite, object, string>> ResultConvertSite;
         public static CallSite<Func<CallSite, object, object>> FullNameGetSite;
         public static CallSite<Func<CallSite, object, bool>> IsTrueSite;
-        public static CallSite<Func<CallSite, object, object, object>> EqualsNullSite;
+        public static CallSite<Func<CallSite, object, object, object>> NotEqualNullSite;
     }
 }

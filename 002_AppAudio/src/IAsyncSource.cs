@@ -7,7 +7,7 @@ namespace App.Audio
     internal interface IAsyncSource
     {
         Task<VolumeState> Fetch();
-        Task<VolumeState> Fetch(double p0);
+        Task<VolumeState> Fetch(double volume);
     }
 }
 

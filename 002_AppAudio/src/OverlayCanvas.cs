@@ -29,9 +29,9 @@ namespace App.Audio {
             Controls.Add(volumeSlider);
             Controls.Add(spriteBox);
             // Values set by ShowVolume are not the user's and are not passed on.
-            volumeSlider.ValueChanged += (w, x) => { if (!showingVolume) volumeHandler?.Invoke(volumeSlider.Value / 100.0); };
-            volumeSlider.MouseDown += (w, x) => interacting = true;
-            volumeSlider.MouseUp += (w, x) => interacting = false;
+            volumeSlider.ValueChanged += (_, __) => { if (!showingVolume) volumeHandler?.Invoke(volumeSlider.Value / 100.0); };
+            volumeSlider.MouseDown += (_, __) => interacting = true;
+            volumeSlider.MouseUp += (_, __) => interacting = false;
         }
         public void ShowStatus(string chord, string mode, string status, bool listening) {
             statusLabel.Text = status;

@@ -59,7 +59,7 @@ internal static class AudioKeyAnalyzer
 
         MediaLoader.Load(path, state.Initialize, state.ProcessSamples, state.CancelToken);
         state.CancelToken.ThrowIfCancellationRequested();
-        // Flushes the final partial segment, which never reached a full eight-second segment.
+        // Flushes the final partial segment, which never reached the full eight seconds.
         state.OnSegmentFull();
 
         // Length in seconds; for example 441000 samples at 44100 Hz give 10.

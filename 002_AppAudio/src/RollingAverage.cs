@@ -2,7 +2,8 @@ using System;
 
 namespace App.Audio {
     /// <summary>
-    /// Copy of the downsampled history; SampleRate is the output rate in samples per second and Seconds the time written.
+    /// Copy of the downsampled history; SampleRate is the output rate in samples per second and
+    /// Seconds the time written.
     /// </summary>
     internal sealed class SignalSnapshot {
         public float[] Samples;
